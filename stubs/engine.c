@@ -1,0 +1,677 @@
+/*
+ * Stand-in for the native library CHM_LIB3, which can't be had here: a small replacement written
+ * from the callers in src/, not the real library. This file: the engine, its mapping file, its
+ * delimiter configs, and parsing and generating HL7 messages.
+ */
+#include <errno.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include "standin.h"
+
+typedef struct chm_delims { char sep[4]; char repeat; char escape; } chm_delims;
+
+typedef struct chm_segdef { char *id; int nfields; chm_column *fields; } chm_segdef;
+typedef struct chm_msgdef { char *name; int nsegs; int *segs; } chm_msgdef;
+typedef struct chm_cfg {
+	char *name, *ack, *ignore;
+	int nsegdefs, nmsgs;
+	chm_segdef *segdefs;
+	chm_msgdef *msgs;
+	chm_delims delims;
+} chm_cfg;
+
+typedef void (*log_proc)(void *id, const char *text);
+
+typedef struct chm_engine {
+	int refs;
+	int ncfgs, current, incoming, outgoing, reject;
+	chm_cfg *cfgs;
+	void *log_id;
+	log_proc log;
+	char *database[4];
+} chm_engine;
+
+/* Text handed out by the engine stays valid until the next such call on the same thread. */
+static __thread char *engine_out;
+
+static void *hand_out(char **out, char *text)
+{
+	free(engine_out);
+	*out = engine_out = text;
+	return NULL;
+}
+
+static const chm_delims default_delims = { { '\r', '|', '^', '&' }, '~', '\\' };
+
+#define CHECK_HANDLE(h) \
+	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
+
+static void engine_log(chm_engine *e, const char *fmt, const char *a, int n)
+{
+	char text[1024];
+	char *encoded;
+	if (!e->log)
+		return;
+	snprintf(text, sizeof text, fmt, a, n);
+	encoded = chm_from_utf8(text);
+	e->log(e->log_id, encoded);
+	free(encoded);
+}
+
+static void free_cfgs(chm_cfg *cfgs, int n)
+{
+	int i, k;
+	for (i = 0; i < n; i++) {
+		for (k = 0; k < cfgs[i].nsegdefs; k++) {
+			int f;
+			for (f = 0; f < cfgs[i].segdefs[k].nfields; f++)
+				free(cfgs[i].segdefs[k].fields[f].name);
+			free(cfgs[i].segdefs[k].fields);
+			free(cfgs[i].segdefs[k].id);
+		}
+		for (k = 0; k < cfgs[i].nmsgs; k++) {
+			free(cfgs[i].msgs[k].name);
+			free(cfgs[i].msgs[k].segs);
+		}
+		free(cfgs[i].segdefs);
+		free(cfgs[i].msgs);
+		free(cfgs[i].name);
+		free(cfgs[i].ack);
+		free(cfgs[i].ignore);
+	}
+	free(cfgs);
+}
+
+static int segdef_index(const chm_cfg *c, const char *id)
+{
+	int i;
+	for (i = 0; i < c->nsegdefs; i++)
+		if (strcmp(c->segdefs[i].id, id) == 0)
+			return i;
+	return -1;
+}
+
+static int msgdef_index(const chm_cfg *c, const char *name)
+{
+	int i;
+	for (i = 0; c && name && i < c->nmsgs; i++)
+		if (strcmp(c->msgs[i].name, name) == 0)
+			return i;
+	return -1;
+}
+
+static chm_cfg *current_cfg(chm_engine *e)
+{
+	return e->current < e->ncfgs ? &e->cfgs[e->current] : NULL;
+}
+
+/* ---- the mapping file ---- */
+
+static int column_type(const char *name)
+{
+	if (!name || strcmp(name, "string") == 0)
+		return CHM_STRING;
+	if (strcmp(name, "integer") == 0)
+		return CHM_INTEGER;
+	if (strcmp(name, "double") == 0)
+		return CHM_DOUBLE;
+	if (strcmp(name, "datetime") == 0)
+		return CHM_DATETIME;
+	return -1;
+}
+
+/* Reads one declaration line into cfgs; returns 0 when the line is wrong. */
+static int load_line(char *line, chm_cfg **cfgs, int *ncfgs)
+{
+	char *words[256], *save = NULL, *w;
+	int n = 0, i;
+	chm_cfg *c;
+	line[strcspn(line, "#\r\n")] = '\0';
+	for (w = strtok_r(line, " \t", &save); w && n < 256; w = strtok_r(NULL, " \t", &save))
+		words[n++] = w;
+	if (n == 0)
+		return 1;
+	if (strcmp(words[0], "config") == 0 && n == 2) {
+		*cfgs = realloc(*cfgs, (*ncfgs + 1) * sizeof **cfgs);
+		c = &(*cfgs)[(*ncfgs)++];
+		memset(c, 0, sizeof *c);
+		c->name = chm_strdup(words[1]);
+		c->delims = default_delims;
+		return 1;
+	}
+	if (*ncfgs == 0)
+		return 0;
+	c = &(*cfgs)[*ncfgs - 1];
+	if (strcmp(words[0], "segment") == 0 && n >= 2) {
+		chm_segdef *s;
+		c->segdefs = realloc(c->segdefs, (c->nsegdefs + 1) * sizeof *c->segdefs);
+		s = &c->segdefs[c->nsegdefs++];
+		s->id = chm_strdup(words[1]);
+		s->nfields = n - 2;
+		s->fields = calloc(n, sizeof *s->fields);
+		for (i = 2; i < n; i++) {
+			char *type = strchr(words[i], ':');
+			if (type)
+				*type++ = '\0';
+			s->fields[i - 2].name = chm_strdup(words[i]);
+			if ((s->fields[i - 2].type = column_type(type)) < 0)
+				return 0;
+		}
+		return 1;
+	}
+	if (strcmp(words[0], "message") == 0 && n >= 2) {
+		chm_msgdef *m;
+		c->msgs = realloc(c->msgs, (c->nmsgs + 1) * sizeof *c->msgs);
+		m = &c->msgs[c->nmsgs++];
+		m->name = chm_strdup(words[1]);
+		m->nsegs = 0;
+		m->segs = malloc(n * sizeof *m->segs);
+		for (i = 2; i < n; i++) {
+			int k, seg = segdef_index(c, words[i]), seen = 0;
+			if (seg < 0)
+				return 0;
+			for (k = 0; k < m->nsegs; k++)
+				seen |= m->segs[k] == seg;
+			if (!seen)
+				m->segs[m->nsegs++] = seg;
+		}
+		return 1;
+	}
+	if ((strcmp(words[0], "ack") == 0 || strcmp(words[0], "ignore") == 0) && n == 2) {
+		chm_keep(words[0][0] == 'a' ? &c->ack : &c->ignore, words[1]);
+		return 1;
+	}
+	return 0;
+}
+
+void *CHMengineLoad(chm_engine *e, const char *file_name)
+{
+	FILE *f;
+	char line[4096], number[32];
+	chm_cfg *cfgs = NULL;
+	int ncfgs = 0, lineno = 0;
+	CHECK_HANDLE(e);
+	if (!file_name || !(f = fopen(file_name, "r")))
+		return chm_error(CHM_MAP_CANT_OPEN, "FileName", file_name, "Can't open mapping file %s: %s",
+				 file_name ? file_name : "", strerror(errno));
+	while (fgets(line, sizeof line, f)) {
+		lineno++;
+		if (!load_line(line, &cfgs, &ncfgs)) {
+			fclose(f);
+			free_cfgs(cfgs, ncfgs);
+			snprintf(number, sizeof number, "%d", lineno);
+			return chm_error(CHM_MAP_PARSE, "Line", number,
+					 "Failed grammar parse when reading mapping file %s at line %d", file_name, lineno);
+		}
+	}
+	if (ferror(f)) {
+		fclose(f);
+		free_cfgs(cfgs, ncfgs);
+		return chm_error(CHM_MAP_IO, "FileName", file_name, "Error reading mapping file %s", file_name);
+	}
+	fclose(f);
+	free_cfgs(e->cfgs, e->ncfgs);
+	e->cfgs = cfgs;
+	e->ncfgs = ncfgs;
+	e->current = 0;
+	engine_log(e, "Loaded mapping file %s: %d configs", file_name, ncfgs);
+	return NULL;
+}
+
+/* ---- engine objects and their catalogue ---- */
+
+void *CHMengineCreate(chm_engine **h)
+{
+	*h = calloc(1, sizeof **h);
+	(*h)->incoming = (*h)->outgoing = -1;
+	return NULL;
+}
+
+void *CHMengineAddRef(chm_engine *e)
+{
+	CHECK_HANDLE(e);
+	e->refs++;
+	return NULL;
+}
+
+void *CHMengineRelease(chm_engine *e)
+{
+	int i;
+	CHECK_HANDLE(e);
+	if (--e->refs <= 0) {
+		free_cfgs(e->cfgs, e->ncfgs);
+		for (i = 0; i < 4; i++)
+			free(e->database[i]);
+		free(e);
+	}
+	return NULL;
+}
+
+void *CHMengineGetMajorVersion(chm_engine *e, int *v) { CHECK_HANDLE(e); *v = 3; return NULL; }
+void *CHMengineGetMinorVersion(chm_engine *e, int *v) { CHECK_HANDLE(e); *v = 0; return NULL; }
+void *CHMengineGetBuildNumber(chm_engine *e, int *v) { CHECK_HANDLE(e); *v = 1; return NULL; }
+
+void *CHMengineCountOfConfig(chm_engine *e, int *count)
+{
+	CHECK_HANDLE(e);
+	*count = e->ncfgs;
+	return NULL;
+}
+
+void *CHMengineConfigName(chm_engine *e, int index, char **name)
+{
+	CHECK_HANDLE(e);
+	if (index < 0 || index >= e->ncfgs)
+		return chm_bad_index("config", index);
+	*name = e->cfgs[index].name;
+	return NULL;
+}
+
+void *CHMengineGetCurrentConfig(chm_engine *e, int *index)
+{
+	CHECK_HANDLE(e);
+	*index = e->current;
+	return NULL;
+}
+
+void *CHMengineSetCurrentConfig(chm_engine *e, int index)
+{
+	CHECK_HANDLE(e);
+	if (index < 0 || index >= e->ncfgs)
+		return chm_bad_index("config", index);
+	e->current = index;
+	return NULL;
+}
+
+void *CHMengineGetIncomingConfigIndex(chm_engine *e, int *index)
+{
+	CHECK_HANDLE(e);
+	*index = e->incoming;
+	return NULL;
+}
+
+void *CHMengineGetOutgoingConfigIndex(chm_engine *e, int *index)
+{
+	CHECK_HANDLE(e);
+	*index = e->outgoing;
+	return NULL;
+}
+
+void *CHMengineCountOfMessage(chm_engine *e, int *count)
+{
+	CHECK_HANDLE(e);
+	*count = current_cfg(e) ? current_cfg(e)->nmsgs : 0;
+	return NULL;
+}
+
+void *CHMengineMessageName(chm_engine *e, int index, char **name)
+{
+	CHECK_HANDLE(e);
+	if (!current_cfg(e) || index < 0 || index >= current_cfg(e)->nmsgs)
+		return chm_bad_index("message", index);
+	*name = current_cfg(e)->msgs[index].name;
+	return NULL;
+}
+
+static void *unknown_message(const char *name)
+{
+	return chm_error(CHM_UNKNOWN_TYPE, "MessageType", name, "Unknown message type %s", name);
+}
+
+void *CHMengineMessageByName(chm_engine *e, const char *name, int *index)
+{
+	CHECK_HANDLE(e);
+	if ((*index = msgdef_index(current_cfg(e), name)) < 0)
+		return unknown_message(name);
+	return NULL;
+}
+
+void *CHMengineGetAckMessageIndex(chm_engine *e, int *index)
+{
+	CHECK_HANDLE(e);
+	*index = current_cfg(e) ? msgdef_index(current_cfg(e), current_cfg(e)->ack) : -1;
+	return NULL;
+}
+
+void *CHMengineGetIgnoreMessageIndex(chm_engine *e, int *index)
+{
+	CHECK_HANDLE(e);
+	*index = current_cfg(e) ? msgdef_index(current_cfg(e), current_cfg(e)->ignore) : -1;
+	return NULL;
+}
+
+void *CHMengineSetLogCallBackPerEngine(chm_engine *e, void *id, log_proc proc)
+{
+	CHECK_HANDLE(e);
+	e->log_id = id;
+	e->log = proc;
+	return NULL;
+}
+
+void *CHMengineSetDefaultDatabase(chm_engine *e, const char *api, const char *database,
+				  const char *user, const char *password)
+{
+	CHECK_HANDLE(e);
+	chm_keep(&e->database[0], api);
+	chm_keep(&e->database[1], database);
+	chm_keep(&e->database[2], user);
+	chm_keep(&e->database[3], password);
+	return NULL;
+}
+
+void *CHMengineSetRejectBadSegmentGrammarFlag(chm_engine *e, int flag)
+{
+	CHECK_HANDLE(e);
+	e->reject = flag;
+	return NULL;
+}
+
+/* ---- delimiter configs ---- */
+
+void *CHMengineConfig(chm_engine *e, chm_delims **config)
+{
+	CHECK_HANDLE(e);
+	if (!current_cfg(e))
+		return chm_error(CHM_ACCESS_DENIED, NULL, NULL, "Access denied: no mapping is loaded");
+	*config = &current_cfg(e)->delims;
+	return NULL;
+}
+
+void *CHMconfigGetCountOfLevel(chm_delims *d, int *count)
+{
+	CHECK_HANDLE(d);
+	*count = 4;
+	return NULL;
+}
+
+void *CHMconfigGetSepChar(chm_delims *d, int index, int *c)
+{
+	CHECK_HANDLE(d);
+	if (index < 0 || index > 3)
+		return chm_bad_index("delimiter", index);
+	*c = (unsigned char)d->sep[index];
+	return NULL;
+}
+
+void *CHMconfigSetSepChar(chm_delims *d, int index, int c)
+{
+	CHECK_HANDLE(d);
+	if (index < 0 || index > 3)
+		return chm_bad_index("delimiter", index);
+	d->sep[index] = (char)c;
+	return NULL;
+}
+
+void *CHMconfigGetRepeatChar(chm_delims *d, int level, int *c)
+{
+	CHECK_HANDLE(d);
+	if (level != 1)
+		return chm_bad_index("repeat level", level);
+	*c = (unsigned char)d->repeat;
+	return NULL;
+}
+
+void *CHMconfigSetRepeatChar(chm_delims *d, int level, int c)
+{
+	CHECK_HANDLE(d);
+	if (level != 1)
+		return chm_bad_index("repeat level", level);
+	d->repeat = (char)c;
+	return NULL;
+}
+
+void *CHMconfigGetEscapeChar(chm_delims *d, int *c)
+{
+	CHECK_HANDLE(d);
+	*c = (unsigned char)d->escape;
+	return NULL;
+}
+
+void *CHMconfigSetEscapeChar(chm_delims *d, int c)
+{
+	CHECK_HANDLE(d);
+	d->escape = (char)c;
+	return NULL;
+}
+
+/* ---- flat-wire messages ---- */
+
+/* A message split into segments and fields, with the delimiters that its MSH names. */
+typedef struct flat {
+	char *text;
+	int nsegs;
+	char **segs;
+	chm_delims d;
+} flat;
+
+static void flat_free(flat *m)
+{
+	free(m->text);
+	free(m->segs);
+}
+
+/* Splits text into segments at CR or LF; 0 with *err set when it is no HL7 message. */
+static int flat_read(const char *text, flat *m, void **err)
+{
+	char *s, *save = NULL, *enc;
+	memset(m, 0, sizeof *m);
+	if (!text || !*text) {
+		*err = chm_error(CHM_INCOMPLETE, NULL, NULL, "Incomplete data: the message is empty");
+		return 0;
+	}
+	if (strncmp(text, "MSH", 3) != 0 || !text[3] || text[3] == '\r' || text[3] == '\n') {
+		*err = chm_error(CHM_ENVELOPE_BAD, NULL, NULL, "Envelope error: the message does not start with MSH");
+		return 0;
+	}
+	m->text = chm_strdup(text);
+	m->segs = malloc((strlen(text) + 1) * sizeof *m->segs);
+	for (s = strtok_r(m->text, "\r\n", &save); s; s = strtok_r(NULL, "\r\n", &save))
+		m->segs[m->nsegs++] = s;
+	m->d = default_delims;
+	m->d.sep[1] = text[3];
+	enc = m->text + 4;
+	if (*enc && *enc != m->d.sep[1]) m->d.sep[2] = *enc++;
+	if (*enc && *enc != m->d.sep[1]) m->d.repeat = *enc++;
+	if (*enc && *enc != m->d.sep[1]) m->d.escape = *enc++;
+	if (*enc && *enc != m->d.sep[1]) m->d.sep[3] = *enc++;
+	return 1;
+}
+
+/* Field n (MSH-1 is the separator itself) of a segment, as written; "" when absent. */
+static char *seg_field(const char *seg, char fs, int n, char *buf, size_t size)
+{
+	const char *p = seg, *end;
+	int i = strncmp(seg, "MSH", 3) == 0 ? 1 : 0;
+	buf[0] = '\0';
+	if (i && n == 1) {
+		buf[0] = fs;
+		buf[1] = '\0';
+		return buf;
+	}
+	for (; i < n; i++) {
+		if (!(p = strchr(p, fs)))
+			return buf;
+		p++;
+	}
+	end = strchr(p, fs);
+	size_t len = end ? (size_t)(end - p) : strlen(p);
+	if (len >= size)
+		len = size - 1;
+	memcpy(buf, p, len);
+	buf[len] = '\0';
+	return buf;
+}
+
+/* The n-th (1-based) part of s between sep characters, into buf. */
+static char *part(const char *s, char sep, int n, char *buf, size_t size)
+{
+	const char *end;
+	while (--n > 0 && s)
+		if ((s = strchr(s, sep)))
+			s++;
+	buf[0] = '\0';
+	if (s) {
+		size_t len = (end = strchr(s, sep)) ? (size_t)(end - s) : strlen(s);
+		if (len >= size)
+			len = size - 1;
+		memcpy(buf, s, len);
+		buf[len] = '\0';
+	}
+	return buf;
+}
+
+/* Turns each of from's component, repeat, sub-component and escape characters into to's. */
+static void translate(char *s, const chm_delims *from, const chm_delims *to)
+{
+	for (; *s; s++) {
+		if (*s == from->sep[2]) *s = to->sep[2];
+		else if (*s == from->repeat) *s = to->repeat;
+		else if (*s == from->sep[3]) *s = to->sep[3];
+		else if (*s == from->escape) *s = to->escape;
+	}
+}
+
+/* The message table of a message: its name, no columns, a sub-table kind per listed segment. */
+static void message_schema(const chm_cfg *c, int index, chm_table *t)
+{
+	const chm_msgdef *m = &c->msgs[index];
+	int i, f;
+	tbl_clear(t);
+	chm_keep(&t->name, m->name);
+	for (i = 0; i < m->nsegs; i++) {
+		const chm_segdef *s = &c->segdefs[m->segs[i]];
+		chm_table *kind = tbl_new(s->id);
+		for (f = 0; f < s->nfields; f++)
+			tbl_add_column(kind, s->fields[f].name, s->fields[f].type);
+		tbl_add_kind(t, kind);
+	}
+}
+
+static void *parse(chm_engine *e, int cfg, const char *text, int *index, chm_table *t)
+{
+	char field[4096], name[4096], id[64];
+	void *err = NULL;
+	chm_cfg *c;
+	flat m;
+	int i, f;
+	if (cfg < 0 || cfg >= e->ncfgs)
+		return chm_bad_index("config", cfg);
+	c = &e->cfgs[cfg];
+	if (!flat_read(text, &m, &err))
+		return err;
+	seg_field(m.segs[0], m.d.sep[1], 9, field, sizeof field);
+	translate(field, &m.d, &default_delims);
+	if (!*field) {
+		flat_free(&m);
+		return chm_error(CHM_MISSING_TYPE, NULL, NULL, "MSH-9, the message type, is missing");
+	}
+	part(field, '^', 1, name, sizeof name);
+	strcat(name, "^");
+	part(field, '^', 2, name + strlen(name), sizeof name - strlen(name));
+	if ((*index = msgdef_index(c, name)) < 0 &&
+	    (*index = msgdef_index(c, part(field, '^', 1, name, sizeof name))) < 0) {
+		flat_free(&m);
+		return unknown_message(field);
+	}
+	message_schema(c, *index, t);
+	tbl_add_row(t);
+	for (i = 0; i < m.nsegs; i++) {
+		chm_table *sub;
+		int kind, row;
+		part(m.segs[i], m.d.sep[1], 1, id, sizeof id);
+		if ((kind = tbl_kind_index(t, id)) < 0) {
+			if (e->reject) {
+				err = chm_error(CHM_GRAM_BAD, "Segment", id, "Bad segment grammar: %s is not part of %s", id, t->name);
+				break;
+			}
+			engine_log(e, "Ignored segment %s", id, 0);
+			continue;
+		}
+		sub = t->rows[0].subs[kind];
+		row = tbl_add_row(sub);
+		for (f = 0; f < sub->ncols; f++) {
+			seg_field(m.segs[i], m.d.sep[1], f + 1, field, sizeof field);
+			if (strcmp(id, "MSH") != 0 || f > 1)
+				translate(field, &m.d, &default_delims);
+			tbl_set(sub, f, row, field);
+		}
+	}
+	flat_free(&m);
+	if (!err)
+		e->incoming = cfg;
+	return err;
+}
+
+void *CHMengineParseMessage(chm_engine *e, const char *text, int *index, chm_table *t)
+{
+	CHECK_HANDLE(e);
+	CHECK_HANDLE(t);
+	return parse(e, e->current, text, index, t);
+}
+
+void *CHMengineCreateEmptyMessageTable(chm_engine *e, int index, chm_table *t)
+{
+	CHECK_HANDLE(e);
+	CHECK_HANDLE(t);
+	if (!current_cfg(e) || index < 0 || index >= current_cfg(e)->nmsgs)
+		return chm_bad_index("message", index);
+	message_schema(current_cfg(e), index, t);
+	return NULL;
+}
+
+/* The message table back to text with the config's delimiters. */
+static void *generate(chm_engine *e, int cfg, int index, chm_table *t, char **out)
+{
+	const chm_delims *d;
+	sbuf b = { 0 };
+	int r, k, row, f;
+	if (cfg < 0 || cfg >= e->ncfgs)
+		return chm_bad_index("config", cfg);
+	if (index < 0 || index >= e->cfgs[cfg].nmsgs)
+		return chm_bad_index("message", index);
+	if (strcmp(t->name, e->cfgs[cfg].msgs[index].name) != 0)
+		return chm_error(CHM_BADARG, NULL, NULL, "The table is not a %s message table", e->cfgs[cfg].msgs[index].name);
+	d = &e->cfgs[cfg].delims;
+	for (r = 0; r < t->nrows; r++) {
+		for (k = 0; k < t->nkinds; k++) {
+			chm_table *sub = t->rows[r].subs[k];
+			int msh = strcmp(sub->name, "MSH") == 0;
+			for (row = 0; row < sub->nrows; row++) {
+				int last = sub->ncols - 1;
+				while (last >= 0 && !*sub->rows[row].cells[last])
+					last--;
+				sb_puts(&b, sub->name);
+				if (msh) {
+					sb_putc(&b, d->sep[1]);
+					sb_putc(&b, d->sep[2]);
+					sb_putc(&b, d->repeat);
+					sb_putc(&b, d->escape);
+					sb_putc(&b, d->sep[3]);
+				}
+				for (f = msh ? 2 : 0; f <= last; f++) {
+					char *value = chm_strdup(sub->rows[row].cells[f]);
+					translate(value, &default_delims, d);
+					sb_putc(&b, d->sep[1]);
+					sb_puts(&b, value);
+					free(value);
+				}
+				sb_putc(&b, d->sep[0]);
+			}
+		}
+	}
+	e->outgoing = cfg;
+	*out = sb_done(&b);
+	return NULL;
+}
+
+void *CHMengineGenerateMessage(chm_engine *e, char **out, int index, chm_table *t)
+{
+	char *text = NULL;
+	void *err;
+	CHECK_HANDLE(e);
+	CHECK_HANDLE(t);
+	if ((err = generate(e, e->current, index, t, &text)))
+		return err;
+	return hand_out(out, text);
+}
