@@ -507,17 +507,17 @@ static char *seg_field(const char *seg, char fs, int n, char *buf, size_t size)
 static char *part(const char *s, char sep, int n, char *buf, size_t size)
 {
 	const char *end;
+	size_t len = 0;
 	while (--n > 0 && s)
 		if ((s = strchr(s, sep)))
 			s++;
-	buf[0] = '\0';
 	if (s) {
-		size_t len = (end = strchr(s, sep)) ? (size_t)(end - s) : strlen(s);
+		len = (end = strchr(s, sep)) ? (size_t)(end - s) : strlen(s);
 		if (len >= size)
 			len = size - 1;
-		memcpy(buf, s, len);
-		buf[len] = '\0';
+		memmove(buf, s, len);
 	}
+	buf[len] = '\0';
 	return buf;
 }
 
@@ -674,4 +674,342 @@ void *CHMengineGenerateMessage(chm_engine *e, char **out, int index, chm_table *
 	if ((err = generate(e, e->current, index, t, &text)))
 		return err;
 	return hand_out(out, text);
+}
+
+void *CHMengineTransformMessage(chm_engine *e, const char *in, int in_cfg, int out_cfg, char **out,
+				int *index, int prm)
+{
+	chm_table *parsed, *result;
+	char *text = NULL;
+	void *err;
+	int in_index, k, r, c;
+	CHECK_HANDLE(e);
+	if (out_cfg < 0 || out_cfg >= e->ncfgs)
+		return chm_bad_index("config", out_cfg);
+	parsed = tbl_new("");
+	if ((err = parse(e, in_cfg, in, &in_index, parsed))) {
+		tbl_release(parsed);
+		return err;
+	}
+	if ((*index = msgdef_index(&e->cfgs[out_cfg], parsed->name)) < 0) {
+		err = unknown_message(parsed->name);
+		tbl_release(parsed);
+		return err;
+	}
+	result = tbl_new("");
+	message_schema(&e->cfgs[out_cfg], *index, result);
+	tbl_add_row(result);
+	for (k = 0; k < result->nkinds; k++) {
+		chm_table *to = result->rows[0].subs[k], *from;
+		int kind = tbl_kind_index(parsed, to->name);
+		if (kind < 0)
+			continue;
+		from = parsed->rows[0].subs[kind];
+		for (r = 0; r < from->nrows; r++) {
+			tbl_add_row(to);
+			for (c = 0; c < to->ncols; c++) {
+				int col = tbl_column_index(from, to->cols[c].name);
+				if (col >= 0)
+					tbl_set(to, c, r, from->rows[r].cells[col]);
+			}
+		}
+	}
+	err = generate(e, out_cfg, *index, result, &text);
+	tbl_release(parsed);
+	tbl_release(result);
+	return err ? err : hand_out(out, text);
+}
+
+void *CHMengineGenerateAckFromMessage(chm_engine *e, const char *message, char **out)
+{
+	char f[9][1024], now[32], fs;
+	static const int from[9] = { 2, 5, 6, 3, 4, 9, 10, 11, 12 };
+	void *err = NULL;
+	time_t t = time(NULL);
+	struct tm tm;
+	sbuf b = { 0 };
+	flat m;
+	int i;
+	CHECK_HANDLE(e);
+	if (!flat_read(message, &m, &err))
+		return err;
+	fs = m.d.sep[1];
+	for (i = 0; i < 9; i++)
+		seg_field(m.segs[0], fs, from[i], f[i], sizeof f[i]);
+	part(f[5], m.d.sep[2], 2, f[5], sizeof f[5]);
+	strftime(now, sizeof now, "%Y%m%d%H%M%S", localtime_r(&t, &tm));
+	sb_printf(&b, "MSH%c%s%c%s%c%s%c%s%c%s%c%s%c%cACK%c%s%c%s%c%s%c%s\rMSA%cAA%c%s\r",
+		  fs, f[0], fs, f[1], fs, f[2], fs, f[3], fs, f[4], fs, now, fs, fs, m.d.sep[2], f[5],
+		  fs, f[6], fs, f[7], fs, f[8], fs, fs, f[6]);
+	flat_free(&m);
+	return hand_out(out, sb_done(&b));
+}
+
+void *CHMengineMakePrintable(chm_engine *e, const char *in, const char *replacement, char **out)
+{
+	sbuf b = { 0 };
+	CHECK_HANDLE(e);
+	for (; in && *in; in++) {
+		if ((unsigned char)*in < 0x20 && replacement)
+			sb_puts(&b, *replacement ? replacement : "?");
+		else
+			sb_putc(&b, *in);
+	}
+	return hand_out(out, sb_done(&b));
+}
+
+/* ---- HL7 standard XML ---- */
+
+static void xml_text(sbuf *b, const char *s)
+{
+	for (; *s; s++) {
+		if (*s == '&') sb_puts(b, "&amp;");
+		else if (*s == '<') sb_puts(b, "&lt;");
+		else if (*s == '>') sb_puts(b, "&gt;");
+		else sb_putc(b, *s);
+	}
+}
+
+/* Writes <name>text</name>, or the parts of text split at sep as <name.i> children (sep2 splits
+ * them further); empty parts are left out. */
+static void xml_element(sbuf *b, const char *name, const char *text, const char *seps)
+{
+	char child[64], value[4096];
+	int i, count = 1;
+	const char *p;
+	if (!*text)
+		return;
+	for (p = text; *p && *seps; p++)
+		count += strchr(seps, *p) != NULL;
+	sb_printf(b, "<%s>", name);
+	if (count == 1) {
+		xml_text(b, text);
+	} else {
+		for (p = text, count = 1; *p; p++)
+			count += *p == seps[0];
+		for (i = 1; i <= count; i++) {
+			snprintf(child, sizeof child, "%s.%d", name, i);
+			part(text, seps[0], i, value, sizeof value);
+			if (seps[1] && !strchr(value, seps[1]))
+				xml_element(b, child, value, "");
+			else
+				xml_element(b, child, value, seps + 1);
+		}
+	}
+	sb_printf(b, "</%s>", name);
+}
+
+void *CHMengineTranslateMessageToHl7StandardXml(chm_engine *e, const char *message, char **out)
+{
+	char field[4096], rep[4096], name[96], id[64], root[128], seps[3];
+	void *err = NULL;
+	sbuf b = { 0 };
+	flat m;
+	int i, n, r;
+	CHECK_HANDLE(e);
+	if (!flat_read(message, &m, &err))
+		return err;
+	seps[0] = m.d.sep[2];
+	seps[1] = m.d.sep[3];
+	seps[2] = '\0';
+	seg_field(m.segs[0], m.d.sep[1], 9, field, sizeof field);
+	part(field, m.d.sep[2], 1, root, sizeof root);
+	strcat(root, "_");
+	part(field, m.d.sep[2], 2, root + strlen(root), sizeof root - strlen(root));
+	sb_printf(&b, "<%s>", root);
+	for (i = 0; i < m.nsegs; i++) {
+		const char *p;
+		int nfields = 1;
+		part(m.segs[i], m.d.sep[1], 1, id, sizeof id);
+		for (p = m.segs[i]; *p; p++)
+			nfields += *p == m.d.sep[1];
+		sb_printf(&b, "<%s>", id);
+		for (n = 1; n < nfields + (strcmp(id, "MSH") == 0); n++) {
+			int reps = 1, msh_head = strcmp(id, "MSH") == 0 && n <= 2;
+			seg_field(m.segs[i], m.d.sep[1], n, field, sizeof field);
+			snprintf(name, sizeof name, "%s.%d", id, n);
+			for (p = field; *p && !msh_head; p++)
+				reps += *p == m.d.repeat;
+			for (r = 1; r <= reps; r++) {
+				if (msh_head)
+					xml_element(&b, name, field, "");
+				else
+					xml_element(&b, name, part(field, m.d.repeat, r, rep, sizeof rep), seps);
+			}
+		}
+		sb_printf(&b, "</%s>", id);
+	}
+	sb_printf(&b, "</%s>", root);
+	flat_free(&m);
+	return hand_out(out, sb_done(&b));
+}
+
+typedef struct xnode {
+	char *name;
+	sbuf text;
+	int nkids;
+	struct xnode **kids;
+} xnode;
+
+static void xnode_free(xnode *x)
+{
+	int i;
+	if (!x)
+		return;
+	for (i = 0; i < x->nkids; i++)
+		xnode_free(x->kids[i]);
+	free(x->kids);
+	free(x->name);
+	free(x->text.p);
+	free(x);
+}
+
+static void xml_skip(const char **p)
+{
+	for (;;) {
+		while (**p == ' ' || **p == '\t' || **p == '\r' || **p == '\n')
+			(*p)++;
+		if (strncmp(*p, "<?", 2) == 0 && strstr(*p, "?>"))
+			*p = strstr(*p, "?>") + 2;
+		else if (strncmp(*p, "<!--", 4) == 0 && strstr(*p, "-->"))
+			*p = strstr(*p, "-->") + 3;
+		else
+			return;
+	}
+}
+
+/* Reads one element at *p; NULL when the XML is malformed. */
+static xnode *xml_parse(const char **p)
+{
+	static const char *const entities[][2] = {
+		{ "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" }
+	};
+	const char *s = *p, *end;
+	xnode *x;
+	size_t len;
+	int i;
+	if (*s != '<' || !(end = strchr(s, '>')))
+		return NULL;
+	len = strcspn(s + 1, " \t\r\n/>");
+	if (len == 0)
+		return NULL;
+	x = calloc(1, sizeof *x);
+	x->name = strndup(s + 1, len);
+	s = end + 1;
+	if (end[-1] == '/') {
+		*p = s;
+		return x;
+	}
+	for (;;) {
+		if (*s == '\0')
+			break;
+		if (strncmp(s, "</", 2) == 0) {
+			if (strncmp(s + 2, x->name, strlen(x->name)) != 0 || s[2 + strlen(x->name)] != '>')
+				break;
+			*p = s + 3 + strlen(x->name);
+			sb_done(&x->text);
+			return x;
+		}
+		if (strncmp(s, "<!--", 4) == 0 || strncmp(s, "<?", 2) == 0) {
+			xml_skip(&s);
+		} else if (*s == '<') {
+			xnode *kid = xml_parse(&s);
+			if (!kid)
+				break;
+			x->kids = realloc(x->kids, (x->nkids + 1) * sizeof *x->kids);
+			x->kids[x->nkids++] = kid;
+		} else if (*s == '&') {
+			for (i = 0; i < 5 && strncmp(s, entities[i][0], strlen(entities[i][0])) != 0; i++)
+				;
+			if (i == 5)
+				break;
+			sb_puts(&x->text, entities[i][1]);
+			s += strlen(entities[i][0]);
+		} else {
+			sb_putc(&x->text, *s++);
+		}
+	}
+	xnode_free(x);
+	return NULL;
+}
+
+/* The position that a name such as PID.5.2 gives its element: the number after the last dot. */
+static int xml_position(const xnode *x)
+{
+	const char *dot = strrchr(x->name, '.');
+	return dot ? atoi(dot + 1) : 0;
+}
+
+static const char *xml_value(const xnode *x)
+{
+	return x->text.p ? x->text.p : "";
+}
+
+/* Writes the children of x by position, joined with seps[0]; deeper levels use seps + 1. */
+static void xml_join(sbuf *b, const xnode *x, const char *seps)
+{
+	int pos, i, last = 0;
+	if (x->nkids == 0) {
+		sb_puts(b, xml_value(x));
+		return;
+	}
+	for (i = 0; i < x->nkids; i++)
+		if (xml_position(x->kids[i]) > last)
+			last = xml_position(x->kids[i]);
+	for (pos = 1; pos <= last; pos++) {
+		if (pos > 1)
+			sb_putc(b, seps[0]);
+		for (i = 0; i < x->nkids; i++)
+			if (xml_position(x->kids[i]) == pos) {
+				xml_join(b, x->kids[i], seps + 1);
+				break;
+			}
+	}
+}
+
+void *CHMengineTranslateHl7StandardXmlToMessage(chm_engine *e, const char *xml, char **out)
+{
+	char fs = '|', enc[5] = "^~\\&", seps[3];
+	const char *p = xml ? xml : "";
+	xnode *root;
+	sbuf b = { 0 };
+	int s, i, n, last;
+	CHECK_HANDLE(e);
+	xml_skip(&p);
+	if (!(root = xml_parse(&p)))
+		return chm_error(CHM_ENVELOPE_BAD, NULL, NULL, "Envelope error: malformed XML");
+	for (s = 0; s < root->nkids; s++)
+		for (i = 0; strcmp(root->kids[s]->name, "MSH") == 0 && i < root->kids[s]->nkids; i++) {
+			xnode *f = root->kids[s]->kids[i];
+			if (xml_position(f) == 1 && *xml_value(f))
+				fs = xml_value(f)[0];
+			if (xml_position(f) == 2 && *xml_value(f))
+				snprintf(enc, sizeof enc, "%s", xml_value(f));
+		}
+	seps[0] = enc[0];
+	seps[1] = enc[3] ? enc[3] : '&';
+	seps[2] = '\0';
+	for (s = 0; s < root->nkids; s++) {
+		xnode *seg = root->kids[s];
+		int msh = strcmp(seg->name, "MSH") == 0;
+		sb_puts(&b, seg->name);
+		if (msh)
+			sb_printf(&b, "%c%s", fs, enc);
+		for (i = 0, last = 0; i < seg->nkids; i++)
+			if (xml_position(seg->kids[i]) > last)
+				last = xml_position(seg->kids[i]);
+		for (n = msh ? 3 : 1; n <= last; n++) {
+			int reps = 0;
+			sb_putc(&b, fs);
+			for (i = 0; i < seg->nkids; i++)
+				if (xml_position(seg->kids[i]) == n) {
+					if (reps++)
+						sb_putc(&b, enc[1]);
+					xml_join(&b, seg->kids[i], seps);
+				}
+		}
+		sb_putc(&b, '\r');
+	}
+	xnode_free(root);
+	return hand_out(out, sb_done(&b));
 }
