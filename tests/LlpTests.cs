@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace talmeTor.Chameleon.Tests
+{
+	/// <summary>Runs the one native message loop on a thread of its own for the tests below.</summary>
+	public class MessageLoop : IDisposable
+	{
+		readonly LlpServer stopper = new LlpServer();
+		readonly Thread thread = new Thread(LlpServer.RunMessageLoop);
+
+		public MessageLoop()
+		{
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		public void Dispose()
+		{
+			stopper.StopMessageLoop();
+			Assert.True(thread.Join(5000));
+			stopper.Dispose();
+		}
+	}
+
+	public class LlpTests : IClassFixture<MessageLoop>
+	{
+		readonly BlockingCollection<string> events = new BlockingCollection<string>();
+		LlpConnection last;
+
+		string Next()
+		{
+			string e;
+			Assert.True(events.TryTake(out e, 5000), "no event came");
+			return e;
+		}
+
+		LlpServer Listening()
+		{
+			LlpServer server = new LlpServer();
+			server.ClientConnected += (s, a, c) => { last = c; events.Add("connected"); };
+			server.ClientDisconnected += (s, a, c) => events.Add("disconnected");
+			server.MessageReceived += (s, a, c, m) => { last = c; events.Add("message:" + m); };
+			server.DataIgnored += (s, a, c, d) => events.Add("ignored:" + d);
+			server.StartListen(0);
+			return server;
+		}
+
+		static string Read(NetworkStream stream, int count)
+		{
+			byte[] buffer = new byte[count];
+			int done = 0;
+			stream.ReadTimeout = 5000;
+			while (done < count)
+			{
+				int n = stream.Read(buffer, done, count - done);
+				if (n == 0) break;
+				done += n;
+			}
+			return Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, done);
+		}
+
+		static void Write(NetworkStream stream, string text)
+		{
+			byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(text);
+			stream.Write(bytes, 0, bytes.Length);
+			stream.Flush();
+		}
+
+		[Fact]
+		public void NativeServerServesARawClient()
+		{
+			LlpServer server = Listening();
+			Assert.True(server.IsListening);
+			Assert.True(server.Port > 0);
+			Assert.Equal("", server.Host);
+			Assert.Equal("\u000B", server.HeaderBlock);
+			Assert.Equal("\u001C\r", server.TrailerBlock);
+
+			using (TcpClient raw = new TcpClient("127.0.0.1", server.Port))
+			{
+				NetworkStream stream = raw.GetStream();
+				Assert.Equal("connected", Next());
+				Assert.True(last.Id > 0);
+				Assert.Equal("127.0.0.1", last.RemoteIpAddressAsString);
+				Assert.Equal(BitConverter.ToInt32(IPAddress.Loopback.GetAddressBytes(), 0), last.RemoteIpAddress);
+				Assert.False(string.IsNullOrEmpty(last.RemoteHostName));
+				Assert.Equal(1, server.Client.Count);
+				Assert.Equal(last.Id, server.Client[0].Id);
+
+				Write(stream, "\u000BMSH|1\u001C\r");
+				Assert.Equal("message:MSH|1", Next());
+				last.SendMessage("MSA|AA");
+				Assert.Equal("\u000BMSA|AA\u001C\r", Read(stream, 9));
+
+				server.HeaderBlock = "<";
+				server.TrailerBlock = ">";
+				Write(stream, "<hi>");
+				Assert.Equal("message:hi", Next());
+
+				server.DisconnectAllClients();
+				Assert.Equal("disconnected", Next());
+				Assert.Equal("", Read(stream, 1));
+				Assert.Equal(0, server.Client.Count);
+			}
+
+			using (LlpServer other = new LlpServer())
+				Assert.Throws<ChameleonException>(() => other.StartListen(server.Port));
+			server.StopListen();
+			Assert.False(server.IsListening);
+			server.Dispose();
+		}
+
+		[Fact]
+		public void NativeClientTalksToTheServer()
+		{
+			LlpServer server = Listening();
+			LlpClient client = new LlpClient();
+			client.Connected += (s, a) => events.Add("client connected");
+			client.Closed += (s, a) => events.Add("client closed");
+			client.MessageReceived += (s, a, m) => events.Add("client message:" + m);
+			client.ErrorReceived += (s, a, d, c) => events.Add("client error:" + c);
+
+			client.Connect("127.0.0.1", server.Port);
+			Assert.Contains("client connected", new[] { Next(), Next() });
+			Assert.True(client.IsConnected);
+			client.SendMessage("MSH|2");
+			Assert.Equal("message:MSH|2", Next());
+			last.SendMessage("MSA|AA|2");
+			Assert.Equal("client message:MSA|AA|2", Next());
+
+			client.Disconnect();
+			Assert.Contains("client closed", new[] { Next(), Next() });
+			Assert.False(client.IsConnected);
+
+			client.Connect("127.0.0.1", server.Port);
+			Assert.Contains("client connected", new[] { Next(), Next() });
+			server.DisconnectAllClients();
+			Assert.Contains("client closed", new[] { Next(), Next() });
+
+			client.Connect("127.0.0.1", server.Port);
+			Assert.Contains("client connected", new[] { Next(), Next() });
+			client.HardDisconnect();
+			Assert.Contains("client closed", new[] { Next(), Next() });
+
+			int port = server.Port;
+			server.Dispose();
+			client.Connect("127.0.0.1", port);
+			Assert.Equal("client error:111", Next());
+			client.Dispose();
+		}
+
+		[Fact]
+		public void MakesMessagesPrintable()
+		{
+			using (LlpServer server = new LlpServer())
+			using (LlpClient client = new LlpClient())
+			{
+				Assert.Equal("A<br>B<br>C<br>D?E", server.MakeMessagePrintable("A\rB\nC\r\nD\u0001E", "<br>", 0));
+				Assert.Equal("A|B", client.MakeMessagePrintable("A\r\nB\r", "|", 3));
+			}
+		}
+
+		[Fact]
+		public void EncodingDecidesTheBytesOnTheWire()
+		{
+			Assert.Equal(3, ChameleonEncoding.CountOfTranslationLocale());
+			Assert.Equal("ISO-8859-1", ChameleonEncoding.TranslationLocale(1));
+			Assert.Equal("UTF-8", ChameleonEncoding.GetCurrentTranslationLocale());
+			Assert.Equal(1009, Assert.Throws<ChameleonException>(() => ChameleonEncoding.SetCurrentTranslationLocale("EBCDIC")).Code());
+
+			LlpServer server = Listening();
+			ChameleonEncoding.SetCurrentTranslationLocale("iso-8859-1");
+			try
+			{
+				Assert.Equal("ISO-8859-1", ChameleonEncoding.GetCurrentTranslationLocale());
+				using (TcpClient raw = new TcpClient("127.0.0.1", server.Port))
+				{
+					NetworkStream stream = raw.GetStream();
+					Assert.Equal("connected", Next());
+					last.SendMessage("é");
+					Assert.Equal("\u000B\u00E9\u001C\r", Read(stream, 4));
+					Write(stream, "\u000B\u00E9\u001C\r");
+					Assert.Equal("message:é", Next());
+				}
+			}
+			finally
+			{
+				ChameleonEncoding.SetCurrentTranslationLocale("UTF-8");
+				server.Dispose();
+			}
+		}
+
+		[Fact]
+		public void NothingGrantsALicence()
+		{
+			using (License license = new License())
+			{
+				Assert.False(license.IsLicensed);
+				Assert.False(string.IsNullOrEmpty(license.MachineId));
+				Assert.Equal("", license.Proxy);
+				license.Proxy = "proxy:3128";
+				Assert.Equal("proxy:3128", license.Proxy);
+				DateTime expiry;
+				Assert.Throws<ChameleonException>(() => license.FetchRegistrationCode(license.MachineId, "a@b.c", "pw", "test"));
+				Assert.Throws<ChameleonException>(() => license.FetchTrialRegistrationCode(out expiry, license.MachineId, "a@b.c", "pw", "test"));
+				Assert.Throws<ChameleonException>(() => license.GetRegistrationCode(out expiry, "full", license.MachineId, "a@b.c", "pw", "test"));
+				Assert.Throws<ChameleonException>(() => license.RegisterHost("CODE"));
+				Assert.Throws<ChameleonException>(() => license.RegisterTrialHost("CODE", DateTime.Now.AddDays(30)));
+				Assert.False(license.IsLicensed);
+			}
+		}
+
+		[Fact]
+		public void FramesSplitJoinedAndStrayBytes()
+		{
+			LlpServer server = Listening();
+			using (TcpClient raw = new TcpClient("127.0.0.1", server.Port))
+			{
+				NetworkStream stream = raw.GetStream();
+				Assert.Equal("connected", Next());
+				Write(stream, "\u000BMSH|spl");
+				string none;
+				Assert.False(events.TryTake(out none, 300));
+				Write(stream, "it\u001C\r");
+				Assert.Equal("message:MSH|split", Next());
+
+				Write(stream, "\u000BA\u001C\r\u000BB\u001C\rjunk\u000BC\u001C\r");
+				Assert.Equal("message:A", Next());
+				Assert.Equal("message:B", Next());
+				Assert.Equal("ignored:junk", Next());
+				Assert.Equal("message:C", Next());
+			}
+			Assert.Equal("disconnected", Next());
+			server.Dispose();
+		}
+	}
+}
