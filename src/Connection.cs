@@ -172,7 +172,8 @@ namespace talmeTor.Chameleon
                 SocketException socketException = e.InnerException as SocketException;
 
                 // Socket error 10054 is handled as the remote side closing, the same as a
-                // zero-length read. Any other I/O failure is logged as an error.
+                // zero-length read. Any other I/O failure is logged as an error, which ends this
+                // thread.
                 if(null != socketException && 10054 == socketException.ErrorCode)
                 {
                     ClientDisconnectEvent();
@@ -181,18 +182,15 @@ namespace talmeTor.Chameleon
                 else
                 {
                     ErrorEvent(e, "Error streaming data.");
-                    ChameleonException.ThrowChameleonException(e.ToString());
                 }
             }
             catch(ThreadAbortException e)
             {
                 ErrorEvent(e, "Thread Abort operation.");
-                ChameleonException.ThrowChameleonException(e.ToString());
             }
             catch(Exception e)
             {
                 ErrorEvent(e, "Generic Error.");
-                ChameleonException.ThrowChameleonException(e.ToString());
             }
         }
 

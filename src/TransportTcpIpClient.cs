@@ -57,6 +57,7 @@ namespace talmeTor.Chameleon
 				m_SocketConnect.Blocking = true;
 
 				m_SocketConnect.Connect(host_endpoint);
+				ConnectEvent();
 
 				// The reader and writer share one stream. Both use the default UTF-8 encoding of
 				// StreamReader and StreamWriter.
@@ -168,6 +169,7 @@ namespace talmeTor.Chameleon
 					}
 					else
 					{
+						CloseClientEvent();
 						break;
 					}
 				}
@@ -183,7 +185,6 @@ namespace talmeTor.Chameleon
 			catch(Exception x)
 			{
 				ErrorEvent(x, "Generic Error.");
-				ChameleonException.ThrowChameleonException(x.ToString());
 			}
 		}
 

@@ -187,19 +187,15 @@ namespace talmeTor.Chameleon {
                 ErrorEvent(se, "Winsock error.");
 
                 // This code leaves the loop with socketWorker cleared, so the finally block
-                // neither closes it nor raises the close event, but the exception is still
-                // rethrown.
+                // neither closes it nor raises the close event. The error is only logged: this is
+                // the listen thread, where nothing could catch a rethrow.
                 if(se.ErrorCode == 10004) {
                     socketWorker = null;
                     System.Console.Write("Socket closed by the client.");
                 }
-                // This is thrown on the listen thread, where the constructor's caller cannot catch
-                // it.
-                ChameleonException.ThrowChameleonException(se.ToString());
             }
             catch(Exception e) {
                 ErrorEvent(e, "Generic Error.");
-                ChameleonException.ThrowChameleonException(e.ToString());
             }
             finally {
                 // Runs on every exit from Run, including an abort from StopListenThread, so the

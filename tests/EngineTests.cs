@@ -13,6 +13,11 @@ namespace talmeTor.Chameleon.Tests
 		{
 			lock (Lines) Lines.Add(line);
 		}
+
+		public bool Has(string text)
+		{
+			lock (Lines) return Lines.Exists(l => l.Contains(text));
+		}
 	}
 
 	public class EngineTests : IDisposable
