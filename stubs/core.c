@@ -8,17 +8,12 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <strings.h>
 #include "standin.h"
 
-#define MAX_PARAMS 4
-
+/* An error: its code, its description and, where one applies, one key/value parameter. */
 typedef struct chm_err {
 	int code;
-	char *description;
-	int count;
-	char *keys[MAX_PARAMS];
-	char *values[MAX_PARAMS];
+	char *description, *key, *value;
 } chm_err;
 
 char *chm_strdup(const char *s)
@@ -44,9 +39,8 @@ void *chm_error(int code, const char *key, const char *value, const char *fmt, .
 	e->code = code;
 	e->description = chm_strdup(text);
 	if (key) {
-		e->keys[0] = chm_strdup(key);
-		e->values[0] = chm_strdup(value);
-		e->count = 1;
+		e->key = chm_strdup(key);
+		e->value = chm_strdup(value);
 	}
 	return e;
 }
@@ -73,23 +67,16 @@ char *CHMerrorGetCode(void *h, int *code)
 void CHMerrorGetParameter(void *h, const char *key, char **value)
 {
 	chm_err *e = h;
-	int i;
-	*value = NULL;
-	for (i = 0; e && key && i < e->count; i++)
-		if (strcmp(e->keys[i], key) == 0)
-			*value = e->values[i];
+	*value = e && e->key && key && strcmp(e->key, key) == 0 ? e->value : NULL;
 }
 
 void CHMerrorRelease(void *h)
 {
 	chm_err *e = h;
-	int i;
 	if (!e)
 		return;
-	for (i = 0; i < e->count; i++) {
-		free(e->keys[i]);
-		free(e->values[i]);
-	}
+	free(e->key);
+	free(e->value);
 	free(e->description);
 	free(e);
 }
@@ -311,8 +298,6 @@ void *CHMdateTimeCreate(chm_datetime **h)
 	return NULL;
 }
 
-#define CHECK_HANDLE(h) \
-	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
 
 void *CHMdateTimeAddRef(chm_datetime *h)
 {

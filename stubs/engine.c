@@ -44,8 +44,6 @@ static void *hand_out(char **out, char *text)
 
 static const chm_delims default_delims = { { '\r', '|', '^', '&' }, '~', '\\' };
 
-#define CHECK_HANDLE(h) \
-	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
 
 static void engine_log(chm_engine *e, const char *fmt, const char *a, int n)
 {
@@ -566,7 +564,7 @@ static void *parse(chm_engine *e, int cfg, const char *text, int *index, chm_tab
 		flat_free(&m);
 		return chm_error(CHM_MISSING_TYPE, NULL, NULL, "MSH-9, the message type, is missing");
 	}
-	part(field, '^', 1, name, sizeof name);
+	part(field, '^', 1, name, sizeof name - 1);
 	strcat(name, "^");
 	part(field, '^', 2, name + strlen(name), sizeof name - strlen(name));
 	if ((*index = msgdef_index(c, name)) < 0 &&
@@ -813,7 +811,7 @@ void *CHMengineTranslateMessageToHl7StandardXml(chm_engine *e, const char *messa
 	seps[1] = m.d.sep[3];
 	seps[2] = '\0';
 	seg_field(m.segs[0], m.d.sep[1], 9, field, sizeof field);
-	part(field, m.d.sep[2], 1, root, sizeof root);
+	part(field, m.d.sep[2], 1, root, sizeof root - 1);
 	strcat(root, "_");
 	part(field, m.d.sep[2], 2, root + strlen(root), sizeof root - strlen(root));
 	sb_printf(&b, "<%s>", root);

@@ -84,8 +84,6 @@ __attribute__((constructor)) static void init(void)
 
 #define LOCK() pthread_mutex_lock(&lock)
 #define UNLOCK() pthread_mutex_unlock(&lock)
-#define CHECK_HANDLE(h) \
-	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
 
 static void wake_loop(void)
 {
@@ -138,23 +136,14 @@ static int ids_has(const idlist *l, void *id)
 	return 0;
 }
 
-/* Runs CALL once for each id of list, skipping ids removed by an earlier call. */
+/* Calls cb once for each id of list, skipping ids removed by an earlier call. */
 #define RAISE(list, cb, ...) do { \
 	int n_ = (list)->n, i_; \
 	void **ids_ = malloc((n_ + 1) * sizeof *ids_); \
 	memcpy(ids_, (list)->ids, n_ * sizeof *ids_); \
 	for (i_ = 0; i_ < n_; i_++) \
 		if ((cb) && ids_has((list), ids_[i_])) \
-			(cb)(ids_[i_], __VA_ARGS__); \
-	free(ids_); \
-} while (0)
-#define RAISE0(list, cb) do { \
-	int n_ = (list)->n, i_; \
-	void **ids_ = malloc((n_ + 1) * sizeof *ids_); \
-	memcpy(ids_, (list)->ids, n_ * sizeof *ids_); \
-	for (i_ = 0; i_ < n_; i_++) \
-		if ((cb) && ids_has((list), ids_[i_])) \
-			(cb)(ids_[i_]); \
+			(cb)(ids_[i_], ##__VA_ARGS__); \
 	free(ids_); \
 } while (0)
 
@@ -337,7 +326,7 @@ static void serve_client(client *c)
 		} else {
 			c->state = CONNECTED;
 			fcntl(c->fd, F_SETFL, fcntl(c->fd, F_GETFL) & ~O_NONBLOCK);
-			RAISE0(&c->ids, on_client_connect);
+			RAISE(&c->ids, on_client_connect);
 		}
 		return;
 	}
@@ -777,7 +766,7 @@ static void client_close(client *c, int hard)
 	c->state = IDLE;
 	c->in.n = 0;
 	c->in_frame = 0;
-	RAISE0(&c->ids, on_client_closed);
+	RAISE(&c->ids, on_client_closed);
 }
 
 void *CHMclientCreate(client **h)

@@ -22,6 +22,10 @@
 #define CHM_UNKNOWN_TYPE  1005
 #define CHM_ACCESS_DENIED 1009
 
+/* Every export refuses a null handle. */
+#define CHECK_HANDLE(h) \
+	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
+
 /* A new error object; key may be NULL when it has no parameter. */
 void *chm_error(int code, const char *key, const char *value, const char *fmt, ...);
 void *chm_bad_index(const char *what, int index);

@@ -189,8 +189,6 @@ static int cell_state(const chm_table *t, int col, int row)
 	return STATE_VALID;
 }
 
-#define CHECK_HANDLE(h) \
-	if (!(h)) return chm_error(CHM_BADARG, NULL, NULL, "Unexpected null handle")
 #define CHECK_CELL(t, col, row) \
 	CHECK_HANDLE(t); \
 	if ((col) < 0 || (col) >= (t)->ncols) return chm_bad_index("column", col); \
