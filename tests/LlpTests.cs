@@ -8,6 +8,36 @@ using Xunit;
 
 namespace talmeTor.Chameleon.Tests
 {
+	/// <summary>Waits and raw socket reads and writes, shared by the network tests.</summary>
+	public static class Wire
+	{
+		static readonly Encoding Bytes = Encoding.GetEncoding("ISO-8859-1");
+
+		public static string Take(BlockingCollection<string> items)
+		{
+			string item;
+			Assert.True(items.TryTake(out item, 5000), "nothing came");
+			return item;
+		}
+
+		/// <summary>Reads count bytes, or fewer when the peer closes first.</summary>
+		public static string Read(NetworkStream stream, int count)
+		{
+			byte[] buffer = new byte[count];
+			int done = 0, n = 1;
+			stream.ReadTimeout = 5000;
+			while (done < count && n > 0)
+				done += n = stream.Read(buffer, done, count - done);
+			return Bytes.GetString(buffer, 0, done);
+		}
+
+		public static void Write(NetworkStream stream, string text)
+		{
+			byte[] bytes = Bytes.GetBytes(text);
+			stream.Write(bytes, 0, bytes.Length);
+		}
+	}
+
 	/// <summary>Runs the one native message loop on a thread of its own for the tests below.</summary>
 	public class MessageLoop : IDisposable
 	{
@@ -35,9 +65,7 @@ namespace talmeTor.Chameleon.Tests
 
 		string Next()
 		{
-			string e;
-			Assert.True(events.TryTake(out e, 5000), "no event came");
-			return e;
+			return Wire.Take(events);
 		}
 
 		LlpServer Listening()
@@ -49,27 +77,6 @@ namespace talmeTor.Chameleon.Tests
 			server.DataIgnored += (s, a, c, d) => events.Add("ignored:" + d);
 			server.StartListen(0);
 			return server;
-		}
-
-		static string Read(NetworkStream stream, int count)
-		{
-			byte[] buffer = new byte[count];
-			int done = 0;
-			stream.ReadTimeout = 5000;
-			while (done < count)
-			{
-				int n = stream.Read(buffer, done, count - done);
-				if (n == 0) break;
-				done += n;
-			}
-			return Encoding.GetEncoding("ISO-8859-1").GetString(buffer, 0, done);
-		}
-
-		static void Write(NetworkStream stream, string text)
-		{
-			byte[] bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(text);
-			stream.Write(bytes, 0, bytes.Length);
-			stream.Flush();
 		}
 
 		[Fact]
@@ -93,19 +100,19 @@ namespace talmeTor.Chameleon.Tests
 				Assert.Equal(1, server.Client.Count);
 				Assert.Equal(last.Id, server.Client[0].Id);
 
-				Write(stream, "\u000BMSH|1\u001C\r");
+				Wire.Write(stream, "\u000BMSH|1\u001C\r");
 				Assert.Equal("message:MSH|1", Next());
 				last.SendMessage("MSA|AA");
-				Assert.Equal("\u000BMSA|AA\u001C\r", Read(stream, 9));
+				Assert.Equal("\u000BMSA|AA\u001C\r", Wire.Read(stream, 9));
 
 				server.HeaderBlock = "<";
 				server.TrailerBlock = ">";
-				Write(stream, "<hi>");
+				Wire.Write(stream, "<hi>");
 				Assert.Equal("message:hi", Next());
 
 				server.DisconnectAllClients();
 				Assert.Equal("disconnected", Next());
-				Assert.Equal("", Read(stream, 1));
+				Assert.Equal("", Wire.Read(stream, 1));
 				Assert.Equal(0, server.Client.Count);
 			}
 
@@ -184,8 +191,8 @@ namespace talmeTor.Chameleon.Tests
 					NetworkStream stream = raw.GetStream();
 					Assert.Equal("connected", Next());
 					last.SendMessage("é");
-					Assert.Equal("\u000B\u00E9\u001C\r", Read(stream, 4));
-					Write(stream, "\u000B\u00E9\u001C\r");
+					Assert.Equal("\u000B\u00E9\u001C\r", Wire.Read(stream, 4));
+					Wire.Write(stream, "\u000B\u00E9\u001C\r");
 					Assert.Equal("message:é", Next());
 				}
 			}
@@ -224,13 +231,13 @@ namespace talmeTor.Chameleon.Tests
 			{
 				NetworkStream stream = raw.GetStream();
 				Assert.Equal("connected", Next());
-				Write(stream, "\u000BMSH|spl");
+				Wire.Write(stream, "\u000BMSH|spl");
 				string none;
 				Assert.False(events.TryTake(out none, 300));
-				Write(stream, "it\u001C\r");
+				Wire.Write(stream, "it\u001C\r");
 				Assert.Equal("message:MSH|split", Next());
 
-				Write(stream, "\u000BA\u001C\r\u000BB\u001C\rjunk\u000BC\u001C\r");
+				Wire.Write(stream, "\u000BA\u001C\r\u000BB\u001C\rjunk\u000BC\u001C\r");
 				Assert.Equal("message:A", Next());
 				Assert.Equal("message:B", Next());
 				Assert.Equal("ignored:junk", Next());

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -27,9 +26,7 @@ namespace talmeTor.Chameleon.Tests
 
 		public string Next()
 		{
-			string e;
-			Assert.True(Events.TryTake(out e, 5000), "no event came");
-			return e;
+			return Wire.Take(Events);
 		}
 
 		public void OnAccept() { Events.Add("accept"); }
@@ -65,29 +62,6 @@ namespace talmeTor.Chameleon.Tests
 			}
 		}
 
-		static string Read(NetworkStream stream, int count)
-		{
-			byte[] buffer = new byte[count];
-			int done = 0, n = 1;
-			stream.ReadTimeout = 5000;
-			while (done < count && n > 0)
-				done += n = stream.Read(buffer, done, count - done);
-			return Encoding.UTF8.GetString(buffer, 0, done);
-		}
-
-		static void Write(NetworkStream stream, string text)
-		{
-			byte[] bytes = Encoding.UTF8.GetBytes(text);
-			stream.Write(bytes, 0, bytes.Length);
-		}
-
-		static string Take(BlockingCollection<string> received)
-		{
-			string m;
-			Assert.True(received.TryTake(out m, 5000), "no message came");
-			return m;
-		}
-
 		[Fact]
 		public void ManagedServerAnswersThroughTheEngine()
 		{
@@ -104,10 +78,10 @@ namespace talmeTor.Chameleon.Tests
 			{
 				Assert.Equal("accept", events.Next());
 				Assert.Equal("client connect", events.Next());
-				Write(raw.GetStream(), "\u000BMSH|1\u001C\r\u000BMSH|2\u001C\r");
-				Assert.Equal("MSH|1", Take(engine.Received));
-				Assert.Equal("MSH|2", Take(engine.Received));
-				Assert.Equal("\u000BACK:MSH|1\u001C\r\u000BACK:MSH|2\u001C\r", Read(raw.GetStream(), 24));
+				Wire.Write(raw.GetStream(), "\u000BMSH|1\u001C\r\u000BMSH|2\u001C\r");
+				Assert.Equal("MSH|1", Wire.Take(engine.Received));
+				Assert.Equal("MSH|2", Wire.Take(engine.Received));
+				Assert.Equal("\u000BACK:MSH|1\u001C\r\u000BACK:MSH|2\u001C\r", Wire.Read(raw.GetStream(), 24));
 			}
 			Assert.Equal("client disconnect", events.Next());
 
@@ -146,9 +120,9 @@ namespace talmeTor.Chameleon.Tests
 			using (TcpClient accepted = peer.AcceptTcpClient())
 			{
 				client.SendMessage("MSH|3");
-				Assert.Equal("\u000BMSH|3\u001C\r", Read(accepted.GetStream(), 8));
-				Write(accepted.GetStream(), "\u000BMSA|AA\u001C\r");
-				Assert.Equal("MSA|AA", Take(engine.Received));
+				Assert.Equal("\u000BMSH|3\u001C\r", Wire.Read(accepted.GetStream(), 8));
+				Wire.Write(accepted.GetStream(), "\u000BMSA|AA\u001C\r");
+				Assert.Equal("MSA|AA", Wire.Take(engine.Received));
 			}
 			Assert.Equal("close client", events.Next());
 			client.Dispose();
