@@ -3,6 +3,7 @@
  * from the callers in src/, not the real library. This file: error objects, text buffers, the
  * current encoding with its string conversions, and date/time values.
  */
+#define _GNU_SOURCE
 #include <math.h>
 #include <stdarg.h>
 #include <stdio.h>
@@ -106,12 +107,14 @@ void sb_putc(sbuf *b, char c)
 
 void sb_printf(sbuf *b, const char *fmt, ...)
 {
-	char text[1024];
+	char *text;
 	va_list ap;
 	va_start(ap, fmt);
-	vsnprintf(text, sizeof text, fmt, ap);
+	if (vasprintf(&text, fmt, ap) >= 0) {
+		sb_puts(b, text);
+		free(text);
+	}
 	va_end(ap);
-	sb_puts(b, text);
 }
 
 char *sb_done(sbuf *b)

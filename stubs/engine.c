@@ -476,47 +476,28 @@ static int flat_read(const char *text, flat *m, void **err)
 	return 1;
 }
 
-/* Field n (MSH-1 is the separator itself) of a segment, as written; "" when absent. */
-static char *seg_field(const char *seg, char fs, int n, char *buf, size_t size)
-{
-	const char *p = seg, *end;
-	int i = strncmp(seg, "MSH", 3) == 0 ? 1 : 0;
-	buf[0] = '\0';
-	if (i && n == 1) {
-		buf[0] = fs;
-		buf[1] = '\0';
-		return buf;
-	}
-	for (; i < n; i++) {
-		if (!(p = strchr(p, fs)))
-			return buf;
-		p++;
-	}
-	end = strchr(p, fs);
-	size_t len = end ? (size_t)(end - p) : strlen(p);
-	if (len >= size)
-		len = size - 1;
-	memcpy(buf, p, len);
-	buf[len] = '\0';
-	return buf;
-}
-
-/* The n-th (1-based) part of s between sep characters, into buf. */
-static char *part(const char *s, char sep, int n, char *buf, size_t size)
+/* The n-th (1-based) part of s between sep characters, kept in *buf (what was there is freed). */
+static char *part(const char *s, char sep, int n, char **buf)
 {
 	const char *end;
-	size_t len = 0;
+	char *copy;
 	while (--n > 0 && s)
 		if ((s = strchr(s, sep)))
 			s++;
-	if (s) {
-		len = (end = strchr(s, sep)) ? (size_t)(end - s) : strlen(s);
-		if (len >= size)
-			len = size - 1;
-		memmove(buf, s, len);
-	}
-	buf[len] = '\0';
-	return buf;
+	if (!s)
+		return chm_keep(buf, "");
+	end = strchr(s, sep);
+	copy = strndup(s, end ? (size_t)(end - s) : strlen(s));
+	free(*buf);
+	return *buf = copy;
+}
+
+/* Field n (MSH-1 is the separator itself) of a segment, as written, kept in *buf; "" when absent. */
+static char *seg_field(const char *seg, char fs, int n, char **buf)
+{
+	char sep[2] = { fs, '\0' };
+	int msh = strncmp(seg, "MSH", 3) == 0;
+	return msh && n == 1 ? chm_keep(buf, sep) : part(seg, fs, n + !msh, buf);
 }
 
 /* Turns each of from's component, repeat, sub-component and escape characters into to's. */
@@ -548,7 +529,8 @@ static void message_schema(const chm_cfg *c, int index, chm_table *t)
 
 static void *parse(chm_engine *e, int cfg, const char *text, int *index, chm_table *t)
 {
-	char field[4096], name[4096], id[64];
+	char *field = NULL, *piece = NULL, *id = NULL;
+	sbuf name = { 0 };
 	void *err = NULL;
 	chm_cfg *c;
 	flat m;
@@ -558,26 +540,23 @@ static void *parse(chm_engine *e, int cfg, const char *text, int *index, chm_tab
 	c = &e->cfgs[cfg];
 	if (!flat_read(text, &m, &err))
 		return err;
-	seg_field(m.segs[0], m.d.sep[1], 9, field, sizeof field);
+	seg_field(m.segs[0], m.d.sep[1], 9, &field);
 	translate(field, &m.d, &default_delims);
+	sb_printf(&name, "%s^", part(field, '^', 1, &piece));
+	sb_puts(&name, part(field, '^', 2, &piece));
 	if (!*field) {
-		flat_free(&m);
-		return chm_error(CHM_MISSING_TYPE, NULL, NULL, "MSH-9, the message type, is missing");
+		err = chm_error(CHM_MISSING_TYPE, NULL, NULL, "MSH-9, the message type, is missing");
+	} else if ((*index = msgdef_index(c, name.p)) < 0 &&
+		   (*index = msgdef_index(c, part(field, '^', 1, &piece))) < 0) {
+		err = unknown_message(field);
+	} else {
+		message_schema(c, *index, t);
+		tbl_add_row(t);
 	}
-	part(field, '^', 1, name, sizeof name - 1);
-	strcat(name, "^");
-	part(field, '^', 2, name + strlen(name), sizeof name - strlen(name));
-	if ((*index = msgdef_index(c, name)) < 0 &&
-	    (*index = msgdef_index(c, part(field, '^', 1, name, sizeof name))) < 0) {
-		flat_free(&m);
-		return unknown_message(field);
-	}
-	message_schema(c, *index, t);
-	tbl_add_row(t);
-	for (i = 0; i < m.nsegs; i++) {
+	for (i = 0; !err && i < m.nsegs; i++) {
 		chm_table *sub;
 		int kind, row;
-		part(m.segs[i], m.d.sep[1], 1, id, sizeof id);
+		part(m.segs[i], m.d.sep[1], 1, &id);
 		if ((kind = tbl_kind_index(t, id)) < 0) {
 			if (e->reject) {
 				err = chm_error(CHM_GRAM_BAD, "Segment", id, "Bad segment grammar: %s is not part of %s", id, t->name);
@@ -589,13 +568,17 @@ static void *parse(chm_engine *e, int cfg, const char *text, int *index, chm_tab
 		sub = t->rows[0].subs[kind];
 		row = tbl_add_row(sub);
 		for (f = 0; f < sub->ncols; f++) {
-			seg_field(m.segs[i], m.d.sep[1], f + 1, field, sizeof field);
+			seg_field(m.segs[i], m.d.sep[1], f + 1, &field);
 			if (strcmp(id, "MSH") != 0 || f > 1)
 				translate(field, &m.d, &default_delims);
 			tbl_set(sub, f, row, field);
 		}
 	}
 	flat_free(&m);
+	free(field);
+	free(piece);
+	free(id);
+	free(name.p);
 	if (!err)
 		e->incoming = cfg;
 	return err;
@@ -720,7 +703,7 @@ void *CHMengineTransformMessage(chm_engine *e, const char *in, int in_cfg, int o
 
 void *CHMengineGenerateAckFromMessage(chm_engine *e, const char *message, char **out)
 {
-	char f[9][1024], now[32], fs;
+	char *f[9] = { NULL }, now[32], fs;
 	static const int from[9] = { 2, 5, 6, 3, 4, 9, 10, 11, 12 };
 	void *err = NULL;
 	time_t t = time(NULL);
@@ -733,13 +716,15 @@ void *CHMengineGenerateAckFromMessage(chm_engine *e, const char *message, char *
 		return err;
 	fs = m.d.sep[1];
 	for (i = 0; i < 9; i++)
-		seg_field(m.segs[0], fs, from[i], f[i], sizeof f[i]);
-	part(f[5], m.d.sep[2], 2, f[5], sizeof f[5]);
+		seg_field(m.segs[0], fs, from[i], &f[i]);
+	part(f[5], m.d.sep[2], 2, &f[5]);
 	strftime(now, sizeof now, "%Y%m%d%H%M%S", localtime_r(&t, &tm));
 	sb_printf(&b, "MSH%c%s%c%s%c%s%c%s%c%s%c%s%c%cACK%c%s%c%s%c%s%c%s\rMSA%cAA%c%s\r",
 		  fs, f[0], fs, f[1], fs, f[2], fs, f[3], fs, f[4], fs, now, fs, fs, m.d.sep[2], f[5],
 		  fs, f[6], fs, f[7], fs, f[8], fs, fs, f[6]);
 	flat_free(&m);
+	for (i = 0; i < 9; i++)
+		free(f[i]);
 	return hand_out(out, sb_done(&b));
 }
 
@@ -772,7 +757,7 @@ static void xml_text(sbuf *b, const char *s)
  * them further); empty parts are left out. */
 static void xml_element(sbuf *b, const char *name, const char *text, const char *seps)
 {
-	char child[64], value[4096];
+	char child[64], *value = NULL;
 	int i, count = 1;
 	const char *p;
 	if (!*text)
@@ -787,21 +772,22 @@ static void xml_element(sbuf *b, const char *name, const char *text, const char 
 			count += *p == seps[0];
 		for (i = 1; i <= count; i++) {
 			snprintf(child, sizeof child, "%s.%d", name, i);
-			part(text, seps[0], i, value, sizeof value);
+			part(text, seps[0], i, &value);
 			if (seps[1] && !strchr(value, seps[1]))
 				xml_element(b, child, value, "");
 			else
 				xml_element(b, child, value, seps + 1);
 		}
 	}
+	free(value);
 	sb_printf(b, "</%s>", name);
 }
 
 void *CHMengineTranslateMessageToHl7StandardXml(chm_engine *e, const char *message, char **out)
 {
-	char field[4096], rep[4096], name[96], id[64], root[128], seps[3];
+	char *field = NULL, *rep = NULL, name[96], *id = NULL, seps[3];
 	void *err = NULL;
-	sbuf b = { 0 };
+	sbuf b = { 0 }, root = { 0 };
 	flat m;
 	int i, n, r;
 	CHECK_HANDLE(e);
@@ -810,21 +796,20 @@ void *CHMengineTranslateMessageToHl7StandardXml(chm_engine *e, const char *messa
 	seps[0] = m.d.sep[2];
 	seps[1] = m.d.sep[3];
 	seps[2] = '\0';
-	seg_field(m.segs[0], m.d.sep[1], 9, field, sizeof field);
-	part(field, m.d.sep[2], 1, root, sizeof root - 1);
-	strcat(root, "_");
-	part(field, m.d.sep[2], 2, root + strlen(root), sizeof root - strlen(root));
-	sb_printf(&b, "<%s>", root);
+	seg_field(m.segs[0], m.d.sep[1], 9, &field);
+	sb_printf(&root, "%s_", part(field, m.d.sep[2], 1, &rep));
+	sb_puts(&root, part(field, m.d.sep[2], 2, &rep));
+	sb_printf(&b, "<%s>", root.p);
 	for (i = 0; i < m.nsegs; i++) {
 		const char *p;
 		int nfields = 1;
-		part(m.segs[i], m.d.sep[1], 1, id, sizeof id);
+		part(m.segs[i], m.d.sep[1], 1, &id);
 		for (p = m.segs[i]; *p; p++)
 			nfields += *p == m.d.sep[1];
 		sb_printf(&b, "<%s>", id);
 		for (n = 1; n < nfields + (strcmp(id, "MSH") == 0); n++) {
 			int reps = 1, msh_head = strcmp(id, "MSH") == 0 && n <= 2;
-			seg_field(m.segs[i], m.d.sep[1], n, field, sizeof field);
+			seg_field(m.segs[i], m.d.sep[1], n, &field);
 			snprintf(name, sizeof name, "%s.%d", id, n);
 			for (p = field; *p && !msh_head; p++)
 				reps += *p == m.d.repeat;
@@ -832,13 +817,17 @@ void *CHMengineTranslateMessageToHl7StandardXml(chm_engine *e, const char *messa
 				if (msh_head)
 					xml_element(&b, name, field, "");
 				else
-					xml_element(&b, name, part(field, m.d.repeat, r, rep, sizeof rep), seps);
+					xml_element(&b, name, part(field, m.d.repeat, r, &rep), seps);
 			}
 		}
 		sb_printf(&b, "</%s>", id);
 	}
-	sb_printf(&b, "</%s>", root);
+	sb_printf(&b, "</%s>", root.p);
 	flat_free(&m);
+	free(field);
+	free(rep);
+	free(id);
+	free(root.p);
 	return hand_out(out, sb_done(&b));
 }
 
