@@ -853,16 +853,8 @@ static void xnode_free(xnode *x)
 
 static void xml_skip(const char **p)
 {
-	for (;;) {
-		while (**p == ' ' || **p == '\t' || **p == '\r' || **p == '\n')
-			(*p)++;
-		if (strncmp(*p, "<?", 2) == 0 && strstr(*p, "?>"))
-			*p = strstr(*p, "?>") + 2;
-		else if (strncmp(*p, "<!--", 4) == 0 && strstr(*p, "-->"))
-			*p = strstr(*p, "-->") + 3;
-		else
-			return;
-	}
+	while (**p == ' ' || **p == '\t' || **p == '\r' || **p == '\n')
+		(*p)++;
 }
 
 /* Reads one element at *p; NULL when the XML is malformed. */
@@ -897,9 +889,7 @@ static xnode *xml_parse(const char **p)
 			sb_done(&x->text);
 			return x;
 		}
-		if (strncmp(s, "<!--", 4) == 0 || strncmp(s, "<?", 2) == 0) {
-			xml_skip(&s);
-		} else if (*s == '<') {
+		if (*s == '<') {
 			xnode *kid = xml_parse(&s);
 			if (!kid)
 				break;
