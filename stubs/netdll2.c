@@ -188,15 +188,14 @@ static void deframe(sbuf *in, int *in_frame, const char *header, const char *tra
 		if (!*in_frame) {
 			pos = hl ? memmem(in->p, in->n, header, hl) : in->p;
 			skip = pos ? (size_t)(pos - in->p) : in->n - (in->n < hl ? in->n : hl - 1);
-			if (skip) {
-				text = strndup(in->p, skip);
-				more = sink(obj, 0, text);
-				free(text);
-			}
+			text = strndup(in->p, skip);
 			consume(in, skip + (pos ? hl : 0));
+			*in_frame = pos != NULL;
+			if (skip)
+				more = sink(obj, 0, text);
+			free(text);
 			if (!pos)
 				return;
-			*in_frame = 1;
 		} else {
 			if (!tl || !(pos = memmem(in->p, in->n, trailer, tl)))
 				return;
