@@ -2,13 +2,24 @@
  * Stand-in for the native library CHM_LIB3, which can't be had here: a small replacement written
  * from the callers in src/, not the real library. This file: tables and their cells.
  */
+#define _GNU_SOURCE
 #include <ctype.h>
+#include <locale.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include "standin.h"
 
 enum { STATE_VALID = 0, STATE_NULL = 1, STATE_EMPTY = 2, STATE_INVALID = 3 };
+
+/* HL7 numbers always use a point, whatever the process locale: they are read and written in "C". */
+static locale_t c_locale(void)
+{
+	static locale_t c;
+	if (!c)
+		c = newlocale(LC_ALL_MASK, "C", (locale_t)0);
+	return c;
+}
 
 chm_table *tbl_new(const char *name)
 {
@@ -181,7 +192,7 @@ static int cell_state(const chm_table *t, int col, int row)
 	case CHM_DOUBLE:
 		if (isspace((unsigned char)*s))
 			return STATE_INVALID;
-		strtod(s, (char **)&end);
+		strtod_l(s, (char **)&end, c_locale());
 		return *end ? STATE_INVALID : STATE_VALID;
 	case CHM_DATETIME:
 		return parse_ts(s, &tm, &zone) ? STATE_VALID : STATE_INVALID;
@@ -337,7 +348,7 @@ void *CHMtableGetDouble(chm_table *h, int col, int row, double *value)
 	const char *s;
 	CHECK_CELL(h, col, row);
 	s = cell_value(h, col, row);
-	*value = s ? strtod(s, NULL) : 0;
+	*value = s ? strtod_l(s, NULL, c_locale()) : 0;
 	return NULL;
 }
 
@@ -378,8 +389,11 @@ void *CHMtableSetInteger(chm_table *h, int col, int row, int value)
 void *CHMtableSetDouble(chm_table *h, int col, int row, double value)
 {
 	char text[64];
+	locale_t old;
 	CHECK_CELL(h, col, row);
+	old = uselocale(c_locale());
 	snprintf(text, sizeof text, "%.15g", value);
+	uselocale(old);
 	tbl_set(h, col, row, text);
 	return NULL;
 }
