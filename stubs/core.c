@@ -269,12 +269,17 @@ static void civil_from_days(long z, long *y, int *m, int *d)
 
 #define OLE_EPOCH_DAYS 25569 /* 1899-12-30 lies this many days before 1970-01-01 */
 
+/* Before 30 December 1899 the whole days count back and the fraction still counts forward, as in
+ * .NET: -1.25 is 29 December 1899 at 06:00. */
 void chm_ole_to_tm(double date, struct tm *tm)
 {
 	long long seconds = llround(date * 86400.0);
-	long days = (long)(seconds >= 0 ? seconds / 86400 : -((-seconds + 86399) / 86400));
-	long rest = (long)(seconds - (long long)days * 86400), y;
+	long days, rest, y;
 	int m, d;
+	if (seconds < 0)
+		seconds -= seconds % 86400 * 2;
+	days = (long)(seconds >= 0 ? seconds / 86400 : -((-seconds + 86399) / 86400));
+	rest = (long)(seconds - (long long)days * 86400);
 	days -= OLE_EPOCH_DAYS;
 	civil_from_days(days, &y, &m, &d);
 	memset(tm, 0, sizeof *tm);
@@ -291,7 +296,7 @@ void chm_ole_to_tm(double date, struct tm *tm)
 double chm_tm_to_ole(const struct tm *tm)
 {
 	long days = days_from_civil(tm->tm_year + 1900L, tm->tm_mon + 1, tm->tm_mday) + OLE_EPOCH_DAYS;
-	return days + (tm->tm_hour * 3600 + tm->tm_min * 60 + tm->tm_sec) / 86400.0;
+	return days + (days < 0 ? -1 : 1) * (tm->tm_hour * 3600 + tm->tm_min * 60 + tm->tm_sec) / 86400.0;
 }
 
 void *CHMdateTimeCreate(chm_datetime **h)
