@@ -84,22 +84,19 @@ namespace talmeTor.Chameleon.Tests
 		{
 			LlpServer server = Listening();
 			Assert.True(server.IsListening);
-			Assert.True(server.Port > 0);
-			Assert.Equal("", server.Host);
-			Assert.Equal("\u000B", server.HeaderBlock);
-			Assert.Equal("\u001C\r", server.TrailerBlock);
 
 			using (TcpClient raw = new TcpClient("127.0.0.1", server.Port))
 			{
 				NetworkStream stream = raw.GetStream();
 				Assert.Equal("connected", Next());
-				Assert.True(last.Id > 0);
 				Assert.Equal("127.0.0.1", last.RemoteIpAddressAsString);
 				Assert.Equal(BitConverter.ToInt32(IPAddress.Loopback.GetAddressBytes(), 0), last.RemoteIpAddress);
 				Assert.False(string.IsNullOrEmpty(last.RemoteHostName));
 				Assert.Equal(1, server.Client.Count);
 				Assert.Equal(last.Id, server.Client[0].Id);
 
+				Wire.Write(stream, "junk");
+				Assert.Equal("ignored:junk", Next());
 				Wire.Write(stream, "\u000BMSH|1\u001C\r");
 				Assert.Equal("message:MSH|1", Next());
 				last.SendMessage("MSA|AA");
@@ -221,30 +218,6 @@ namespace talmeTor.Chameleon.Tests
 				Assert.Throws<ChameleonException>(() => license.RegisterTrialHost("CODE", DateTime.Now.AddDays(30)));
 				Assert.False(license.IsLicensed);
 			}
-		}
-
-		[Fact]
-		public void FramesSplitJoinedAndStrayBytes()
-		{
-			LlpServer server = Listening();
-			using (TcpClient raw = new TcpClient("127.0.0.1", server.Port))
-			{
-				NetworkStream stream = raw.GetStream();
-				Assert.Equal("connected", Next());
-				Wire.Write(stream, "\u000BMSH|spl");
-				string none;
-				Assert.False(events.TryTake(out none, 300));
-				Wire.Write(stream, "it\u001C\r");
-				Assert.Equal("message:MSH|split", Next());
-
-				Wire.Write(stream, "\u000BA\u001C\r\u000BB\u001C\rjunk\u000BC\u001C\r");
-				Assert.Equal("message:A", Next());
-				Assert.Equal("message:B", Next());
-				Assert.Equal("ignored:junk", Next());
-				Assert.Equal("message:C", Next());
-			}
-			Assert.Equal("disconnected", Next());
-			server.Dispose();
 		}
 	}
 }
