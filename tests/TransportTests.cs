@@ -91,7 +91,9 @@ namespace talmeTor.Chameleon.Tests
 			Assert.Equal("client connect", events.Next());
 			server.Close();
 			Assert.Equal("close server", events.Next());
-			Assert.True(SpinWait.SpinUntil(() => log.Has("Winsock error."), 5000));
+			// Run ends with "Winsock error." when Accept was waiting as the socket closed, or with
+			// "Generic Error." when it called Accept afterwards; both lines name Run.
+			Assert.True(SpinWait.SpinUntil(() => log.Has("TransportTcpIpServer.Run"), 5000));
 			server.Dispose();
 			second.Close();
 
