@@ -22,14 +22,14 @@ namespace talmeTor.Chameleon
         public override bool DetectMessage(StringBuilder stringBuffer, StringBuilder message)
         {            
             string internalString = stringBuffer.ToString();
-            int v_LlpHeaderIndex = internalString.IndexOf(LLPheader);
+            int v_LlpHeaderIndex = internalString.IndexOf(LLPheader, System.StringComparison.Ordinal);
             if(v_LlpHeaderIndex<0 || v_LlpHeaderIndex>=internalString.Length)
             {
                 System.GC.KeepAlive(this);
                 return false;
             }
 
-            int v_LlpTrailerIndex = internalString.IndexOf(LLPtrailer,v_LlpHeaderIndex);
+            int v_LlpTrailerIndex = internalString.IndexOf(LLPtrailer,v_LlpHeaderIndex, System.StringComparison.Ordinal);
             if(v_LlpTrailerIndex<0 || v_LlpTrailerIndex>=internalString.Length)
             {
                 System.GC.KeepAlive(this);
