@@ -200,12 +200,14 @@ namespace talmeTor.Chameleon
         {
             try {
                 // AddWrapper adds the framing, and Flush pushes the buffered text onto the socket
-                // at once. A write failure is only logged, so the caller gets no exception.
+                // at once. A write failure is logged, then thrown to the caller as a
+                // ChameleonException.
                 m_Writer.Write(m_Wrapper.AddWrapper(messageData));
                 m_Writer.Flush();
                 GC.KeepAlive(this);
             } catch(Exception e) {
                 ErrorEvent(e,"Winsock write error");
+                ChameleonException.ThrowChameleonException(e.ToString());
             }
         }
 
