@@ -61,10 +61,12 @@ namespace talmeTor.Chameleon {
             catch (SocketException se) {
                 System.Console.Write("Socket Error on port {0}: {1}", m_Port.ToString(), se.ToString());
                 ErrorEvent(se, "Error creating socket on port " + m_Port.ToString());
+                if(m_SocketListen != null) m_SocketListen.Close();
                 ChameleonException.ThrowChameleonException(se.ToString());
             }
             catch (Exception e) {
                 ErrorEvent(e, "Generic Error");
+                if(m_SocketListen != null) m_SocketListen.Close();
                 ChameleonException.ThrowChameleonException(e.ToString());
             }
         }
