@@ -71,11 +71,13 @@ namespace talmeTor.Chameleon
 			catch(SocketException x)
 			{
 				ErrorEvent(x, "Error creating socket");
+				if(m_SocketConnect != null) m_SocketConnect.Close();
 				ChameleonException.ThrowChameleonException(x.ToString());
 			}
 			catch(Exception x)
 			{
 				ErrorEvent(x, "Generic Error");
+				if(m_SocketConnect != null) m_SocketConnect.Close();
 				ChameleonException.ThrowChameleonException(x.ToString());
 			}
 		}
