@@ -183,6 +183,7 @@ namespace talmeTor.Chameleon
 			catch(IOException)
 			{
 				Println("Error reading data.");
+				CloseClientEvent();
 			}
 			catch(Exception x)
 			{
