@@ -11,8 +11,8 @@ namespace talmeTor.Chameleon
     {
         public IntPtr Handle { get { return m_DateTimeHandle; } }
         /// <summary>
-        /// Dispose releases the handle only while this is false. The parameterless constructor is
-        /// the only place that sets it to false.
+        /// Dispose releases the handle only while this is false. Every constructor that creates
+        /// its own handle sets it to false; one that wraps a handle leaves it true.
         /// </summary>
         bool is_disposed = true;
         IntPtr m_DateTimeHandle = IntPtr.Zero;
@@ -187,11 +187,14 @@ namespace talmeTor.Chameleon
         }
 
         /// <summary>
-        /// Unlike the parameterless constructor, this makes no AddRef call on the new handle.
+        /// As in the parameterless constructor, the new handle gets the AddRef that Dispose
+        /// releases.
         /// </summary>
         void CreateRawChameleonDateTime()
         {
+            is_disposed = false;
             m_DateTimeHandle = DateTimeBridge.CHMdateTimeCreate();
+            DateTimeBridge.CHMdateTimeAddRef(m_DateTimeHandle);
             GC.KeepAlive(this);
         }
 

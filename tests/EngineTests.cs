@@ -192,6 +192,10 @@ namespace talmeTor.Chameleon.Tests
 			pid.SetDate(6, 0, new ChameleonDateTime());
 			Assert.True(pid.GetDate(6, 0).IsNull());
 			Assert.Equal(State.PresentButNull, pid.GetState(6, 0));
+
+			// A date made from a value releases the handle it made.
+			parsed.Dispose();
+			Assert.Equal(IntPtr.Zero, parsed.Handle);
 		}
 
 		[Fact]
