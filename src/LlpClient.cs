@@ -14,8 +14,10 @@ namespace talmeTor.Chameleon
 	{
 		private IntPtr ClientHandle;
 
-		// CallBack event table
-		private static Hashtable EventTable;
+		// CallBack event table, made with the class so that a client wrapped from a handle can
+		// clean up before any other, and synchronized since a finalizer may remove from it while
+		// another thread adds to it.
+		private static Hashtable EventTable = Hashtable.Synchronized(new Hashtable());
 
 		/// <summary>
 		/// Ids start at 1 and only grow, so each client created here gets a distinct key into
@@ -145,8 +147,6 @@ namespace talmeTor.Chameleon
 			ClientHandle = Temp;
 			// AddRef is paired with the single Release in CleanUp, as in License.
 			CheckResult(CHMclientAddRef( ClientHandle ));
-			// SetupCallbacks must run before the EventTable.Add below, because EventTable is only
-			// created there on the first construction.
 			SetupCallbacks();
 			EventId = (IntPtr)NextEventId++;
 			// The client is registered under its id before the listener is added, so a callback
@@ -221,10 +221,6 @@ namespace talmeTor.Chameleon
 			// the one EventTable.
 			if ( ! CallbacksSetup )
 			{
-				// The table is created before the callbacks are registered, so no static handler
-				// can see a null table.
-				EventTable = new Hashtable();
-
 				ConnectedCallbackInstance = new ConnectedCallback( OnConnected );
 				CheckResult(CHMclientSetConnectCallback (ConnectedCallbackInstance));
 

@@ -17,10 +17,12 @@ namespace talmeTor.Chameleon
       private IntPtr ListenerHandle;
       /// <summary>
       /// Maps each EventId passed to the native side back to its LlpServer. It is shared by all
-      /// instances and created in SetupCallbacks, so it is null until the first server has been
-      /// built with the parameterless constructor.
+      /// instances and made with the class, so a server wrapped from a handle can clean up before
+      /// any other; it is synchronized, since a finalizer may remove from it while another thread
+      /// adds to it.
       /// </summary>
-      static private System.Collections.Hashtable EventTable;
+      static private System.Collections.Hashtable EventTable =
+         System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable());
       private IntPtr EventId;
       /// <summary>
       /// Starts at 1 so that every registered EventId is non-zero.
@@ -80,7 +82,6 @@ namespace talmeTor.Chameleon
          CheckResult(CHMlistenerAddRef(ListenerHandle));
          Client = new ClientCollection(this);
 
-         // Must run before EventTable.Add, because SetupCallbacks creates the table on first use.
          SetupCallbacks();
          // Each instance gets a distinct id. The id is a table key, not a pointer.
          EventId = new System.IntPtr(NextEventId++);
@@ -151,8 +152,6 @@ namespace talmeTor.Chameleon
          // while native code still holds a pointer to it.
          if (!CallbacksSetup)
          {
-            EventTable = new System.Collections.Hashtable();
-
             ErrorReceivedCallbackInstance = new ErrorReceivedCallback(OnErrorReceived);
             CheckResult(CHMlistenerSetListenerErrorCallback(ErrorReceivedCallbackInstance));
 

@@ -159,6 +159,29 @@ namespace talmeTor.Chameleon.Tests
 			client.Dispose();
 		}
 
+		static void DisposeWrappedHandles()
+		{
+			AppDomain domain = AppDomain.CurrentDomain;
+			new LlpServer((IntPtr)domain.GetData("server")).Dispose();
+			new LlpClient((IntPtr)domain.GetData("client")).Dispose();
+		}
+
+		[Fact]
+		public void WrappedHandlesDisposeBeforeAnyInstanceOfTheirOwn()
+		{
+			// A new domain has statics of its own, so no server or client has been made in it.
+			AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory };
+			AppDomain fresh = AppDomain.CreateDomain("fresh", null, setup);
+			using (LlpServer server = new LlpServer())
+			using (LlpClient client = new LlpClient())
+			{
+				fresh.SetData("server", server.handle());
+				fresh.SetData("client", client.handle());
+				fresh.DoCallBack(DisposeWrappedHandles);
+			}
+			AppDomain.Unload(fresh);
+		}
+
 		[Fact]
 		public void MakesMessagesPrintable()
 		{
