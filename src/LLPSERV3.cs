@@ -67,6 +67,7 @@ namespace talmeTor.Chameleon
       {
          MultiByteString pMessage = new MultiByteString(Message);
          CheckResult(CHMconnectionSendMessage(ConnectionHandle, pMessage.mbPtr()));
+         GC.KeepAlive(pMessage);
          GC.KeepAlive(this);
       }
 

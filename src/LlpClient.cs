@@ -259,6 +259,8 @@ namespace talmeTor.Chameleon
 			MultiByteString MbNewLine = new MultiByteString(NewLine);
 			IntPtr Result;
 			CheckResult(CHMclientMakePrintable ( ClientHandle, MbInputString.mbPtr(), MbNewLine.mbPtr(), MaximumLength, out Result));
+			GC.KeepAlive(MbInputString);
+			GC.KeepAlive(MbNewLine);
 			string ReturnValue = MultiByteString.getUniString(Result);
 			GC.KeepAlive(this);
 			return ReturnValue;
@@ -271,6 +273,7 @@ namespace talmeTor.Chameleon
 		{
 			MultiByteString MbHost = new MultiByteString(Host);
 			CheckResult(CHMclientConnect ( ClientHandle, MbHost.mbPtr(), Port) );
+			GC.KeepAlive(MbHost);
 			GC.KeepAlive(this);
 		}
 		public void Disconnect()
@@ -287,6 +290,7 @@ namespace talmeTor.Chameleon
 		{
 			MultiByteString MbMessage = new MultiByteString(Message);
 			CheckResult(CHMclientSendMessage ( ClientHandle, MbMessage.mbPtr()) );
+			GC.KeepAlive(MbMessage);
 			GC.KeepAlive(this);
 		}
 		public string HeaderBlock{
@@ -303,6 +307,7 @@ namespace talmeTor.Chameleon
 			{
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(CHMclientSetHeaderBlock ( ClientHandle, MbValue.mbPtr()) );
+				GC.KeepAlive(MbValue);
 
 				GC.KeepAlive(this);
 			}
@@ -321,6 +326,7 @@ namespace talmeTor.Chameleon
 			{
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(CHMclientSetTrailerBlock ( ClientHandle, MbValue.mbPtr()) );
+				GC.KeepAlive(MbValue);
 
 				GC.KeepAlive(this);
 			}

@@ -212,6 +212,8 @@ namespace talmeTor.Chameleon
          IntPtr ReturnValue;
 
          CheckResult(CHMlistenerMakePrintable(ListenerHandle, pInputString.mbPtr(), pNewLine.mbPtr(), MaximumLength, out ReturnValue));
+         GC.KeepAlive(pInputString);
+         GC.KeepAlive(pNewLine);
 
          // Returns null if the native side hands back a zero pointer.
          string Output = MultiByteString.getUniString(ReturnValue);
@@ -261,6 +263,7 @@ namespace talmeTor.Chameleon
             // A null value is sent as an empty string.
             MultiByteString lValue = new MultiByteString(value);
             CheckResult(CHMlistenerSetHost(ListenerHandle, lValue.mbPtr()));
+            GC.KeepAlive(lValue);
             GC.KeepAlive(this);
          }
       }
@@ -280,6 +283,7 @@ namespace talmeTor.Chameleon
          {
             MultiByteString lValue = new MultiByteString(value);
             CheckResult(CHMlistenerSetHeaderBlock(ListenerHandle, lValue.mbPtr()));
+            GC.KeepAlive(lValue);
             GC.KeepAlive(this);
          }
       }
@@ -299,6 +303,7 @@ namespace talmeTor.Chameleon
          {
             MultiByteString lValue = new MultiByteString(value);
             CheckResult(CHMlistenerSetTrailerBlock(ListenerHandle, lValue.mbPtr()));
+            GC.KeepAlive(lValue);
             GC.KeepAlive(this);
          }
       }
