@@ -121,6 +121,7 @@ namespace talmeTor.Chameleon
       // pointer to it.
       MultiByteString MbNewLocale = new MultiByteString(NewLocale);
       CheckResult(CHMchameleonEncodingSetCurrentTranslationLocale(MbNewLocale.mbPtr()));
+      GC.KeepAlive(MbNewLocale);
     }
     
     

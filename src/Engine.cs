@@ -328,6 +328,7 @@ namespace talmeTor.Chameleon
 			IntPtr result = CHMengineMakePrintableP(
 							m_EngineHandle,
 							_msg.mbPtr(), "\r\n", out out_message);
+			GC.KeepAlive(_msg);
 			// A non-zero result is a native error code and becomes a ChameleonException. Zero
 			// means success and out_message can be read.
 			if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
@@ -777,6 +778,7 @@ namespace talmeTor.Chameleon
 				MultiByteString _flatWire = new MultiByteString(flat_wire);
 				int msg_idx = 0;
 				IntPtr result = CHMengineParseMessageP(handle, _flatWire.mbPtr(), out msg_idx, tbl_handle);
+				GC.KeepAlive(_flatWire);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
 				return msg_idx;
 			}
@@ -853,6 +855,7 @@ namespace talmeTor.Chameleon
 				// The last argument is always 0 here. The message index the native side reports in
 				// msg_idx is not returned to the caller.
 				IntPtr result = CHMengineTransformMessageP(handle, _inMsg.mbPtr(), in_cfg_idx, out_cfg_idx, out out_msg, out msg_idx, 0);
+				GC.KeepAlive(_inMsg);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
 				string answer = MultiByteString.getUniString(out_msg);
 				return answer;
@@ -883,6 +886,7 @@ namespace talmeTor.Chameleon
 				MultiByteString _message = new MultiByteString(Message);
 				IntPtr ack_message;
 				CHMcheckResult(CHMengineGenerateAckFromMessageP(EngineHandle, _message.mbPtr(), out ack_message));
+				GC.KeepAlive(_message);
 				string response = MultiByteString.getUniString(ack_message);
 				return response;
 			}
@@ -892,6 +896,7 @@ namespace talmeTor.Chameleon
 				MultiByteString _messageName = new MultiByteString(MessageName);
 				int msg_idx;
 				CHMcheckResult(CHMengineMessageIndexP(EngineHandle, _messageName.mbPtr(), out msg_idx));
+				GC.KeepAlive(_messageName);
 				return msg_idx;
 			}
 
@@ -909,6 +914,7 @@ namespace talmeTor.Chameleon
 				MultiByteString _flatWire = new MultiByteString(flat_wire);
 				IntPtr xml;
 				IntPtr result = CHMengineTranslateMessageToHl7StandardXmlP(handle, _flatWire.mbPtr(), out xml);
+				GC.KeepAlive(_flatWire);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
 				string s = MultiByteString.getUniString(xml);
 				return s;
@@ -919,6 +925,7 @@ namespace talmeTor.Chameleon
 				MultiByteString _xml = new MultiByteString(xml);
 				IntPtr flat_wire;
 				IntPtr result = CHMengineTranslateHl7StandardXmlToMessageP(handle, _xml.mbPtr(), out flat_wire);
+				GC.KeepAlive(_xml);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
 				string s = MultiByteString.getUniString(flat_wire);
 				return s;
@@ -962,6 +969,10 @@ namespace talmeTor.Chameleon
 				// All four strings are converted before the single native call, and any non-zero
 				// result throws.
 				CHMcheckResult(CHMengineSetDefaultDatabaseP(Handle, _api.mbPtr(), _databaseName.mbPtr(), _userName.mbPtr(), _password.mbPtr()));
+				GC.KeepAlive(_api);
+				GC.KeepAlive(_databaseName);
+				GC.KeepAlive(_userName);
+				GC.KeepAlive(_password);
 			}
 		}
 	}

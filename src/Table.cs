@@ -587,6 +587,7 @@ public class Table : IDisposable
         MultiByteString mbstr = new MultiByteString(SubTableName);
         int subTableIndex;
         CHMcheckResult(CHMtableSubTableIndexP(TableHandle, mbstr.mbPtr(), out subTableIndex));
+        GC.KeepAlive(mbstr);
         return subTableIndex;
       }
 
@@ -684,6 +685,7 @@ public class Table : IDisposable
 
         result = CHMtableColumnIndexP(handle, mbstr.mbPtr(),
                     out column_idx);
+        GC.KeepAlive(mbstr);
 
         if (result != IntPtr.Zero)
           ChameleonException.ThrowChameleonException(result);
@@ -784,6 +786,7 @@ public class Table : IDisposable
         IntPtr result;
 
         result = CHMtableSetStringP(handle, column_idx, row_idx, mbstr.mbPtr());
+        GC.KeepAlive(mbstr);
 
         if (result != IntPtr.Zero)
           ChameleonException.ThrowChameleonException(result);
