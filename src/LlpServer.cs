@@ -333,11 +333,11 @@ namespace talmeTor.Chameleon
       /// handlers receive a fresh EventArgs each time.
       /// </summary>
       public delegate void ErrorReceivedEvent(object sender, System.EventArgs Args, string ErrorMessage, int Code);
-      private ErrorReceivedEvent f;
+      private ErrorReceivedEvent onErrorReceivedEvent;
       private void DoErrorReceivedEvent(string ErrorMessage, int Code)
       {
-         if(f != null) {
-            f(this, new System.EventArgs(), ErrorMessage, Code);
+         if(onErrorReceivedEvent != null) {
+            onErrorReceivedEvent(this, new System.EventArgs(), ErrorMessage, Code);
          };
          GC.KeepAlive(this);
       }
@@ -367,25 +367,25 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            f = f+value;
+            onErrorReceivedEvent = onErrorReceivedEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            f = f-value;
+            onErrorReceivedEvent = onErrorReceivedEvent-value;
          }
       }
 
       private delegate void ClientConnectedCallback(IntPtr EventId, IntPtr Client);
       static ClientConnectedCallback ClientConnectedCallbackInstance;
       public delegate void ClientConnectedEvent(object sender, System.EventArgs Args, LlpConnection Client);
-      private ClientConnectedEvent g;
+      private ClientConnectedEvent onClientConnectedEvent;
       private void DoClientConnectedEvent(LlpConnection Client)
       {
-         if(g != null) {
-            g(this, new System.EventArgs(), Client);
+         if(onClientConnectedEvent != null) {
+            onClientConnectedEvent(this, new System.EventArgs(), Client);
          };
          GC.KeepAlive(this);
       }
@@ -404,25 +404,25 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            g = g+value;
+            onClientConnectedEvent = onClientConnectedEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            g = g-value;
+            onClientConnectedEvent = onClientConnectedEvent-value;
          }
       }
 
       private delegate void ClientDisconnectedCallback(IntPtr EventId, IntPtr Client);
       static ClientDisconnectedCallback ClientDisconnectedCallbackInstance;
       public delegate void ClientDisconnectedEvent(object sender, System.EventArgs Args, LlpConnection Client);
-      private ClientDisconnectedEvent h;
+      private ClientDisconnectedEvent onClientDisconnectedEvent;
       private void DoClientDisconnectedEvent(LlpConnection Client)
       {
-         if(h != null) {
-            h(this, new System.EventArgs(), Client);
+         if(onClientDisconnectedEvent != null) {
+            onClientDisconnectedEvent(this, new System.EventArgs(), Client);
          };
          GC.KeepAlive(this);
       }
@@ -437,25 +437,25 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            h = h+value;
+            onClientDisconnectedEvent = onClientDisconnectedEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            h = h-value;
+            onClientDisconnectedEvent = onClientDisconnectedEvent-value;
          }
       }
 
       private delegate void ClientErrorReceivedCallback(IntPtr EventId, IntPtr Client, IntPtr ErrorMessage, int ErrorCode);
       static ClientErrorReceivedCallback ClientErrorReceivedCallbackInstance;
       public delegate void ClientErrorReceivedEvent(object sender, System.EventArgs Args, LlpConnection Client, string ErrorMessage, int ErrorCode);
-      private ClientErrorReceivedEvent i;
+      private ClientErrorReceivedEvent onClientErrorReceivedEvent;
       private void DoClientErrorReceivedEvent(LlpConnection Client, string ErrorMessage, int ErrorCode)
       {
-         if(i != null) {
-            i(this, new System.EventArgs(), Client, ErrorMessage, ErrorCode);
+         if(onClientErrorReceivedEvent != null) {
+            onClientErrorReceivedEvent(this, new System.EventArgs(), Client, ErrorMessage, ErrorCode);
          };
          GC.KeepAlive(this);
       }
@@ -482,25 +482,25 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            i = i+value;
+            onClientErrorReceivedEvent = onClientErrorReceivedEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            i = i-value;
+            onClientErrorReceivedEvent = onClientErrorReceivedEvent-value;
          }
       }
 
       private delegate void MessageReceivedCallback(IntPtr EventId, IntPtr Client, IntPtr Message);
       static MessageReceivedCallback MessageReceivedCallbackInstance;
       public delegate void MessageReceivedEvent(object sender, System.EventArgs Args, LlpConnection Client, string Message);
-      private MessageReceivedEvent j;
+      private MessageReceivedEvent onMessageReceivedEvent;
       private void DoMessageReceivedEvent(LlpConnection Client, string Message)
       {
-         if(j != null) {
-            j(this, new System.EventArgs(), Client, Message);
+         if(onMessageReceivedEvent != null) {
+            onMessageReceivedEvent(this, new System.EventArgs(), Client, Message);
          };
          GC.KeepAlive(this);
       }
@@ -523,25 +523,25 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            j = j+value;
+            onMessageReceivedEvent = onMessageReceivedEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            j = j-value;
+            onMessageReceivedEvent = onMessageReceivedEvent-value;
          }
       }
 
       private delegate void DataIgnoredCallback(IntPtr EventId, IntPtr Client, IntPtr Data);
       static DataIgnoredCallback DataIgnoredCallbackInstance;
       public delegate void DataIgnoredEvent(object sender, System.EventArgs Args, LlpConnection Client, string Data);
-      private DataIgnoredEvent k;
+      private DataIgnoredEvent onDataIgnoredEvent;
       private void DoDataIgnoredEvent(LlpConnection Client, string Data)
       {
-         if(k != null) {
-            k(this, new System.EventArgs(), Client, Data);
+         if(onDataIgnoredEvent != null) {
+            onDataIgnoredEvent(this, new System.EventArgs(), Client, Data);
          };
          GC.KeepAlive(this);
       }
@@ -564,14 +564,14 @@ namespace talmeTor.Chameleon
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          add
          {
-            k = k+value;
+            onDataIgnoredEvent = onDataIgnoredEvent+value;
          }
 
          [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
          remove
          {
-            k = k-value;
+            onDataIgnoredEvent = onDataIgnoredEvent-value;
          }
       }
       #endregion
