@@ -138,13 +138,13 @@ public class Table : IDisposable
     /// 
     public string TableName()
     {
-      string her;
-      her = TableBridge.CHMtableName(m_TableHandle);
+      string result;
+      result = TableBridge.CHMtableName(m_TableHandle);
       // Keeps this object reachable until the native call returns. Without it, the finalizer could
       // release the handle while the call is still using it. Every native call below is followed
       // by the same call.
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -155,10 +155,10 @@ public class Table : IDisposable
     /// <returns>Number of columns in a table.</returns>
     public int CountOfColumn()
     {
-      int her;
-      her = TableBridge.CHMtableCountOfColumn(m_TableHandle);
+      int result;
+      result = TableBridge.CHMtableCountOfColumn(m_TableHandle);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -169,10 +169,10 @@ public class Table : IDisposable
     /// <returns>Number of rows in a table.</returns>
     public int CountOfRow()
     {
-      int her;
-      her = TableBridge.CHMtableCountOfRow(m_TableHandle);
+      int result;
+      result = TableBridge.CHMtableCountOfRow(m_TableHandle);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -183,10 +183,10 @@ public class Table : IDisposable
     /// <returns>The number of sub-tables in a table.</returns>
     public int CountOfSubTable()
     {
-      int her;
-      her = TableBridge.CHMtableCountOfSubTable(m_TableHandle);
+      int result;
+      result = TableBridge.CHMtableCountOfSubTable(m_TableHandle);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -213,10 +213,10 @@ public class Table : IDisposable
     /// <returns>The 1-indexed location in a table of a subtable.</returns>
     public int SubTableIndex(string SubTableName)
     {
-      int her;
-      her = TableBridge.CHMtableSubTableIndex(m_TableHandle, SubTableName);
+      int result;
+      result = TableBridge.CHMtableSubTableIndex(m_TableHandle, SubTableName);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
     /// <summary>
     /// Returns the name of a selected column from a CHMnetVBobject that represents the input
@@ -227,10 +227,10 @@ public class Table : IDisposable
 
     public string ColumnName(int ColumnIndex)
     {
-      string her;
-      her = TableBridge.CHMtableColumnName(m_TableHandle, ColumnIndex);
+      string result;
+      result = TableBridge.CHMtableColumnName(m_TableHandle, ColumnIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
     /// <summary>
     /// Returns the index of a column given its name.
@@ -240,10 +240,10 @@ public class Table : IDisposable
 
     public int ColumnIndex(string ColumnName)
     {
-      int her;
-      her = TableBridge.CHMtableColumnIndex(m_TableHandle, ColumnName);
+      int result;
+      result = TableBridge.CHMtableColumnIndex(m_TableHandle, ColumnName);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
     /// <summary>
     /// Given the index of a column, returns its type.
@@ -345,10 +345,10 @@ public class Table : IDisposable
 
     public int GetInteger(int columnIndex, int rowIndex)
     {
-      int her;
-      her = TableBridge.CHMtableGetInteger(m_TableHandle, columnIndex, rowIndex);
+      int result;
+      result = TableBridge.CHMtableGetInteger(m_TableHandle, columnIndex, rowIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -361,10 +361,10 @@ public class Table : IDisposable
 
     public string GetString(int columnIndex, int rowIndex)
     {
-      string her;
-      her = TableBridge.CHMtableGetString(m_TableHandle, columnIndex, rowIndex);
+      string result;
+      result = TableBridge.CHMtableGetString(m_TableHandle, columnIndex, rowIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     /// <summary>
@@ -377,28 +377,28 @@ public class Table : IDisposable
 
     public double GetDouble(int columnIndex, int rowIndex)
     {
-      double her;
-      her = TableBridge.CHMtableGetDouble(m_TableHandle, columnIndex, rowIndex);
+      double result;
+      result = TableBridge.CHMtableGetDouble(m_TableHandle, columnIndex, rowIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     public bool IsNull(int columnIndex, int rowIndex)
     {
-      bool her;
-      her = TableBridge.CHMtableIsNull(m_TableHandle, columnIndex, rowIndex);
+      bool result;
+      result = TableBridge.CHMtableIsNull(m_TableHandle, columnIndex, rowIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     public State GetState(int columnIndex, int rowIndex)
     {
-      State her;
+      State result;
       // The raw native code is cast without a check, so a value outside State passes through as an
       // unnamed enum value.
-      her = (State)TableBridge.CHMtableState(m_TableHandle, columnIndex, rowIndex);
+      result = (State)TableBridge.CHMtableState(m_TableHandle, columnIndex, rowIndex);
       GC.KeepAlive(this);
-      return her;
+      return result;
     }
 
     public override string ToString()
@@ -480,7 +480,7 @@ public class Table : IDisposable
       /// The out value is the raw state code, which GetState casts to State.
       /// </summary>
       [DllImport("CHM_LIB3", EntryPoint = "CHMtableState", CallingConvention = CallingConvention.StdCall)]
-      private static extern IntPtr CHMtableStateP(IntPtr handle, int column_idx, int row_idx, out int is_null);
+      private static extern IntPtr CHMtableStateP(IntPtr handle, int column_idx, int row_idx, out int state);
 
       [DllImport("CHM_LIB3", EntryPoint = "CHMtableGetString", CallingConvention = CallingConvention.StdCall)]
       private static extern IntPtr CHMtableGetStringP(IntPtr handle, int column_idx, int row_idx, out IntPtr val_str);
@@ -706,21 +706,21 @@ public class Table : IDisposable
           ChameleonException.ThrowChameleonException(result);
 
         // Any non-zero value from native code counts as null, not just 1.
-        return (is_null != 0) ? true : false;
+        return is_null != 0;
       }
 
       public static int CHMtableState(IntPtr handle, int column_idx, int row_idx)
       {
-        int is_null = 0;
+        int state = 0;
         IntPtr result;
 
         result = CHMtableStateP(handle, column_idx, row_idx,
-                    out is_null);
+                    out state);
 
         if (result != IntPtr.Zero)
           ChameleonException.ThrowChameleonException(result);
 
-        return is_null;
+        return state;
       }
 
 
