@@ -344,8 +344,7 @@ namespace talmeTor.Chameleon
                     ChameleonException.ThrowChameleonException(ret);
 
                 // Copies the native text into a managed string. A zero pointer gives null.
-                string date_ptr = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(dateFormattedPtr);
-                return date_ptr;
+                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(dateFormattedPtr);
             }
         }
     }

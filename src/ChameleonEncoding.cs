@@ -109,10 +109,7 @@ namespace talmeTor.Chameleon
     public static string GetCurrentTranslationLocale() {
       IntPtr ReturnValue;
       CheckResult(CHMchameleonEncodingGetCurrentTranslationLocale(out ReturnValue));
-      System.String CSReturnValue;
-      /* [out] string -> string type. */
-      CSReturnValue = MultiByteString.getUniString(ReturnValue);
-      return (CSReturnValue);
+      return MultiByteString.getUniString(ReturnValue);
     }
     
     
@@ -139,10 +136,7 @@ namespace talmeTor.Chameleon
     public static string TranslationLocale(Int32 LocaleIndex) {
       IntPtr ReturnValue;
       CheckResult(CHMchameleonEncodingTranslationLocale(LocaleIndex, out ReturnValue));
-      System.String CSReturnValue;
-      /* [out] string -> string type. */
-      CSReturnValue = MultiByteString.getUniString(ReturnValue);
-      return (CSReturnValue);
+      return MultiByteString.getUniString(ReturnValue);
     }
 
     /** cleanup disposible resources that are being destroyed by GC */

@@ -74,8 +74,7 @@ namespace talmeTor.Chameleon
             IntPtr exceptionInfo;
             CHMchameleonExceptionGetDescription(handle,
                                                 out exceptionInfo);
-            string s = Marshal.PtrToStringAnsi(exceptionInfo);
-            return s;
+            return Marshal.PtrToStringAnsi(exceptionInfo);
         }
         public string ChameleonExceptionParameter(string Key)
         {

@@ -790,8 +790,7 @@ namespace talmeTor.Chameleon
 				// reverse of this wrapper's parameter order.
 				IntPtr result = CHMengineGenerateMessageP(handle, out msg, msg_idx, table_handle);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string fw = MultiByteString.getUniString(msg);
-				return fw;
+				return MultiByteString.getUniString(msg);
 			}
 
 			public static void CHMengineCreateEmptyMessageTable(IntPtr handle, int msg_idx, IntPtr table_handle)
@@ -843,8 +842,7 @@ namespace talmeTor.Chameleon
 				IntPtr msg_name;
 				IntPtr result = CHMengineMessageNameP(handle, msg_idx, out msg_name);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string name = MultiByteString.getUniString(msg_name);
-				return name;
+				return MultiByteString.getUniString(msg_name);
 			}
 
 			public static string CHMengineTransformMessage(IntPtr handle, string in_msg, int in_cfg_idx, int out_cfg_idx)
@@ -857,8 +855,7 @@ namespace talmeTor.Chameleon
 				IntPtr result = CHMengineTransformMessageP(handle, _inMsg.mbPtr(), in_cfg_idx, out_cfg_idx, out out_msg, out msg_idx, 0);
 				GC.KeepAlive(_inMsg);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string answer = MultiByteString.getUniString(out_msg);
-				return answer;
+				return MultiByteString.getUniString(out_msg);
 			}
 
 			public static int CHMengineGetCountOfConfig(IntPtr handle)
@@ -887,8 +884,7 @@ namespace talmeTor.Chameleon
 				IntPtr ack_message;
 				CHMcheckResult(CHMengineGenerateAckFromMessageP(EngineHandle, _message.mbPtr(), out ack_message));
 				GC.KeepAlive(_message);
-				string response = MultiByteString.getUniString(ack_message);
-				return response;
+				return MultiByteString.getUniString(ack_message);
 			}
 
 			public static int CHMengineMessageIndex(IntPtr EngineHandle, string MessageName)
@@ -905,8 +901,7 @@ namespace talmeTor.Chameleon
 				IntPtr cfg_name;
 				IntPtr result = CHMengineConfigNameP(handle, cfg_idx, out cfg_name);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string name = MultiByteString.getUniString(cfg_name);
-				return name;
+				return MultiByteString.getUniString(cfg_name);
 			}
 
 			public static string CHMengineTranslateMessageToXml(IntPtr handle, string flat_wire)
@@ -916,8 +911,7 @@ namespace talmeTor.Chameleon
 				IntPtr result = CHMengineTranslateMessageToHl7StandardXmlP(handle, _flatWire.mbPtr(), out xml);
 				GC.KeepAlive(_flatWire);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string s = MultiByteString.getUniString(xml);
-				return s;
+				return MultiByteString.getUniString(xml);
 			}
 
 			public static string CHMengineTranslateXmlToMessage(IntPtr handle, string xml)
@@ -927,8 +921,7 @@ namespace talmeTor.Chameleon
 				IntPtr result = CHMengineTranslateHl7StandardXmlToMessageP(handle, _xml.mbPtr(), out flat_wire);
 				GC.KeepAlive(_xml);
 				if (result != IntPtr.Zero) ChameleonException.ThrowChameleonException(result);
-				string s = MultiByteString.getUniString(flat_wire);
-				return s;
+				return MultiByteString.getUniString(flat_wire);
 			}
 
 			public static int CHMengineAckMessageIndex(IntPtr handle)

@@ -554,7 +554,6 @@ public class Table : IDisposable
       {
         IntPtr abstract_string_handle;
         IntPtr result;
-        string managed_string;
 
         result = CHMtableNameP(handle, out abstract_string_handle);
 
@@ -563,9 +562,7 @@ public class Table : IDisposable
 
         // The native string is converted only after the status check, because on failure the out
         // pointer is not used.
-        managed_string = MultiByteString.getUniString(abstract_string_handle);
-
-        return managed_string;
+        return MultiByteString.getUniString(abstract_string_handle);
       }
 
 
@@ -664,7 +661,6 @@ public class Table : IDisposable
       {
         IntPtr clmn_name;
         IntPtr result;
-        string managed_string;
 
         result = CHMtableColumnNameP(handle, column_idx,
                     out clmn_name);
@@ -672,9 +668,7 @@ public class Table : IDisposable
         if (result != IntPtr.Zero)
           ChameleonException.ThrowChameleonException(result);
 
-        managed_string = MultiByteString.getUniString(clmn_name);
-
-        return managed_string;
+        return MultiByteString.getUniString(clmn_name);
       }
 
       public static int CHMtableColumnIndex(IntPtr handle, string column_name)
@@ -728,7 +722,6 @@ public class Table : IDisposable
       {
         IntPtr val_str;
         IntPtr result;
-        string managed_string;
 
         result = CHMtableGetStringP(handle, column_idx, row_idx,
                     out val_str);
@@ -736,9 +729,7 @@ public class Table : IDisposable
         if (result != IntPtr.Zero)
           ChameleonException.ThrowChameleonException(result);
 
-        managed_string = MultiByteString.getUniString(val_str);
-
-        return managed_string;
+        return MultiByteString.getUniString(val_str);
       }
 
       public static double CHMtableGetDouble(IntPtr handle, int column_idx, int row_idx)
