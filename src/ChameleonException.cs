@@ -81,7 +81,7 @@ namespace talmeTor.Chameleon
           // Zero and invalid handles have no native parameter store, so an empty string is
           // returned instead of calling into the library.
           if(m_handle == IntPtr.Zero ||
-                 (IntPtr)m_handle == InvalidHandle) {
+                 m_handle == InvalidHandle) {
                 // KeepAlive stops the finalizer from releasing m_handle while a native call that
                 // uses it is still running.
                 GC.KeepAlive(this);

@@ -33,7 +33,7 @@ namespace talmeTor.Chameleon {
         /// <param name="port">The TCP/IP port on which to listen for client connections</param>
         public TransportTcpIpServer(int port, Wrapper aWrapper, ServerSocketListener aListener, Log aLog) {
             // Set the member variables so events can be properly written to the appropriate log
-            m_Port = (port == (int) 0 ? DEFAULT_PORT : port);
+            m_Port = (port == 0 ? DEFAULT_PORT : port);
             m_Wrapper = aWrapper;
             m_Listener = aListener;
             m_Log = aLog;
