@@ -211,11 +211,11 @@ namespace talmeTor.Chameleon
 		{
 			// The key is the id registered in SetUpCallbacks. Once Dispose removes the entry, this
 			// lookup returns null.
-			Engine engine_handle = (Engine) EngineInstanceTable[EngineInstanceId];
+			Engine engine = (Engine) EngineInstanceTable[EngineInstanceId];
 			// The native text arrives as a multibyte pointer and is converted to a managed string
 			// before the log sees it.
 			string txt = MultiByteString.getUniString(LogMessage); 
-			engine_handle.DoLogEvent(txt);
+			engine.DoLogEvent(txt);
 		}
 
 		/// <summary>
