@@ -171,10 +171,10 @@ namespace talmeTor.Chameleon
             {
                 SocketException socketException = e.InnerException as SocketException;
 
-                // Socket error 10054 is handled as the remote side closing, the same as a
+                // A connection reset is handled as the remote side closing, the same as a
                 // zero-length read. Any other I/O failure is logged as an error, which ends this
                 // thread.
-                if(null != socketException && 10054 == socketException.ErrorCode)
+                if(null != socketException && (int)SocketError.ConnectionReset == socketException.ErrorCode)
                 {
                     ClientDisconnectEvent();
                     Println("Remote connection has closed.");

@@ -159,7 +159,7 @@ namespace talmeTor.Chameleon
 				while (true)
 				{
 					// Read returns 0 only when the peer has closed the connection.
-					int bufSize = m_StreamReader.Read (bufRead, 0, 1472);
+					int bufSize = m_StreamReader.Read (bufRead, 0, bufRead.Length);
 					string tempString;
 					if (0 != bufSize)
 					{

@@ -191,7 +191,7 @@ namespace talmeTor.Chameleon {
                 // This code leaves the loop with socketWorker cleared, so the finally block
                 // neither closes it nor raises the close event. The error is only logged: this is
                 // the listen thread, where nothing could catch a rethrow.
-                if(se.ErrorCode == 10004) {
+                if(se.ErrorCode == (int)SocketError.Interrupted) {
                     socketWorker = null;
                     System.Console.Write("Socket closed by the client.");
                 }
