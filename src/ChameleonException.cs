@@ -97,10 +97,10 @@ namespace talmeTor.Chameleon
         }
         static private int
         ChameleonExceptionCode(IntPtr handle) {
-            int x;
+            int code;
             CHMchameleonExceptionGetCode(handle,
-                                                out x);
-            return x;
+                                                out code);
+            return code;
         }
         public int Code()
         {

@@ -447,7 +447,7 @@ public class Table : IDisposable
       /// two. The string must match the export even if the method is renamed.
       /// </summary>
       [DllImport("CHM_LIB3", EntryPoint = "CHMtableGetSubTableIndex", CallingConvention = CallingConvention.StdCall)]
-      private static extern IntPtr CHMtableSubTableIndexP(IntPtr EngineHandle, IntPtr TableName, out int SubTableIndex);
+      private static extern IntPtr CHMtableSubTableIndexP(IntPtr TableHandle, IntPtr TableName, out int SubTableIndex);
 
       [DllImport("CHM_LIB3", EntryPoint = "CHMtableSubTable", CallingConvention = CallingConvention.StdCall)]
       private static extern IntPtr CHMtableSubTableP(IntPtr handle, int row_idx, int tbl_idx, out IntPtr sub_tbl_handle);
