@@ -47,9 +47,8 @@ namespace talmeTor.Chameleon
         }
 
         public static void ThrowChameleonException(string msg) {
-            ChameleonException e = new ChameleonException(
+            throw new ChameleonException(
                 msg, IntPtr.Zero);
-            throw e;
         }
         public static void ThrowChameleonException(IntPtr handle) {
             StringBuilder msg;
@@ -65,10 +64,9 @@ namespace talmeTor.Chameleon
             // the first parameter should be handle, 
             // Why this was missed was a little strange.
             // It paralyzed all access to the extended error state of Chameleon.
-            ChameleonException e = new ChameleonException(
+            throw new ChameleonException(
                 msg.ToString(), 
                 handle);
-            throw e;
         }
         static private string ChameleonExceptionDescription(IntPtr handle) {
             IntPtr exceptionInfo;
